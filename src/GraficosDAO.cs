@@ -1608,8 +1608,8 @@ namespace DAO
         }
 
         /// <summary>
-        /// Monthly soil water storage for one station, beside the soil's cad value. The soil comes
-        /// from balanco_hidrico.idtiposolo, not from the station record.
+        /// Monthly soil water storage for one station, beside the cad value of the station's soil
+        /// (estacao.idtiposolo).
         /// </summary>
         public DataView selectBalancoHidricoArmazenamento(int? geocodigoLocal, string nomeLocal, Util.EscalaLocal escalaAgrupamento, string nomeEstacao)
         {
@@ -1652,7 +1652,7 @@ namespace DAO
                                "  inner join estacao on estacao.id = dado_estacao.idestacao " +
                                "   " +
                                " inner join balanco_hidrico on balanco_hidrico.id = dado_estacao.id " +
-                               "  inner join tipo_solo on tipo_solo.id = balanco_hidrico.idtiposolo " +
+                               "  inner join tipo_solo on tipo_solo.id = estacao.idtiposolo " +
                                "  inner join tempo tempoAtual on tempoAtual.id = dado_estacao.idtempo " +
                                "   " +
                                " inner join local on local.id = estacao.idlocal " +
