@@ -14,6 +14,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Npgsql;
 using NpgsqlTypes;
@@ -249,6 +250,12 @@ namespace SqlServerStandIn
 
         void Executar(Saida s, string sql, List<Parametro> parametros, byte tokenDone)
         {
+            if (OrdemRepetida(sql))
+            {
+                s.Erro(169, "A column has been specified more than once in the order by list. Columns in the order by list must be unique.");
+                s.Done(tokenDone, (ushort)(tokenDone == 0xFD ? 0x02 : 0x03), 0, 0);
+                return;
+            }
             try
             {
                 using (var comando = new NpgsqlCommand(sql, postgres))
@@ -275,6 +282,21 @@ namespace SqlServerStandIn
                 s.Erro(50000, e.MessageText);
                 s.Done(tokenDone, (ushort)(tokenDone == 0xFD ? 0x02 : 0x03), 0, 0);
             }
+        }
+
+        /// <summary>SQL Server refuses a column named twice in the ORDER BY that ends a statement
+        /// (error 169); PostgreSQL accepts it.</summary>
+        static bool OrdemRepetida(string sql)
+        {
+            int inicio = sql.LastIndexOf("order by", StringComparison.OrdinalIgnoreCase);
+            if (inicio < 0 || sql.IndexOf(')', inicio) >= 0) return false;
+            var colunas = new HashSet<string>();
+            foreach (string item in sql.Substring(inicio + 8).Split(','))
+            {
+                string coluna = Regex.Replace(Regex.Replace(item.Trim().ToLowerInvariant(), @"\s+(asc|desc)$", ""), @"\s+", " ");
+                if (!colunas.Add(coluna)) return true;
+            }
+            return false;
         }
 
         /// <summary>COLMETADATA and the rows of one result, read whole first so that a decimal
