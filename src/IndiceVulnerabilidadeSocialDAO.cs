@@ -35,7 +35,7 @@ namespace DAO
                 this.sqlda = new SqlDataAdapter(this.sqlcommand);
                 string select = string.Empty;
                 string from = string.Empty;
-                string where = " where ";
+                string where = " where tempoAtual.ano between @tempoInicio and @tempoFim ";
                 string group_by = string.Empty;
                 string order_by = string.Empty;
 
@@ -81,7 +81,7 @@ namespace DAO
                                      ,avg(indice_vulnerabilidade_social.trabalho_renda) as trabalho_renda
                                      ,avg(indice_vulnerabilidade_social.capital_humano) as capital_humano
                                      ,avg(indice_vulnerabilidade_social.infraestrutura_urbana) as infraestrutura_urbana  ";
-                        if (!sumarizarPorLocal) group_by = @" local.nome_estado          ,local.nome_estado         ,local.geocodigo_estado,  ";
+                        if (!sumarizarPorLocal) group_by = @" local.nome_estado         ,local.geocodigo_estado,  ";
                         break;
                     case Utilitarios.Util.EscalaLocal.REGIAO:
                         select = @"   tempoAtual.ano  ";
@@ -126,18 +126,17 @@ namespace DAO
                     tamanhoArrayLocal = arrNomeLocal.Length;
                 }
 
-                // With no places given, the " where " prefix is cleared so the query covers all
-                // places.
-                if (tamanhoArrayLocal == 0)
-                    where = string.Empty;
-
-                // The conditions are joined with "or", so a row is kept when it matches any one of
-                // the chosen places. For two municipality geocodes the clause reads "where
-                // local.geocodigo_municipio = a or local.geocodigo_municipio = b".
+                // With no places given, only the period filters, so the query covers all places.
+                // The conditions are joined with "or" inside one pair of parentheses, so a row is
+                // kept when it matches any one of the chosen places. For two municipality geocodes
+                // the clause reads "where tempoAtual.ano between @tempoInicio and @tempoFim and (
+                // local.geocodigo_municipio = a or local.geocodigo_municipio = b )".
                 for (int i = 0; i < tamanhoArrayLocal; i++)
                 {
                     if (i > 0)
                         where += " or ";
+                    else
+                        where += " and (";
 
                     // Every scale except region reads arrGeocodigoLocal[i], and region reads
                     // arrNomeLocal[i]. The array used by the chosen scale must therefore be at
@@ -164,6 +163,8 @@ namespace DAO
                             break;
                     }
 
+                    if (i == tamanhoArrayLocal - 1)
+                        where += " )";
                 }
 
                 // The final statement is "select ... from dado_local <joins> <where> group by ...

@@ -38,7 +38,7 @@ namespace DAO
 
                 string campos = String.Empty
                     , tabelasJoin = String.Empty
-                    , condigoesWhere = " where "
+                    , condigoesWhere = " where tempoAtual.ano between @tempoInicio and @tempoFim "
                     , sumarizarPor = String.Empty
                     , ordenarPor = String.Empty;
                 this.sqlcommand.Connection = _persistencia.SqlConnection;
@@ -225,11 +225,15 @@ namespace DAO
 
                 for (Int32 indice = 0; indice < tamanhoArray; indice++)
                 {
-                    // The place tests are joined with OR. The WHERE clause holds nothing else, so
-                    // no parentheses are needed around them.
+                    // The place tests are joined with OR inside one pair of parentheses, after the
+                    // period, so that the OR can't escape the period.
                     if (indice > 0)
                     {
                         condigoesWhere += " or ";
+                    }
+                    else
+                    {
+                        condigoesWhere += " and (";
                     }
                     switch (escalaAgrupamento)
                     {
@@ -254,6 +258,10 @@ namespace DAO
                         case Util.EscalaLocal.Municipio:
                             condigoesWhere += String.Format(" local.geocodigo_municipio = {0} ", arrGeocodigoLocal[indice]);
                             break;
+                    }
+                    if (indice == tamanhoArray - 1)
+                    {
+                        condigoesWhere += " )";
                     }
                 }
                 

@@ -47,7 +47,7 @@ namespace DAO
                 sqlda = new SqlDataAdapter(sqlcommand);
                 string selectFiltro = string.Empty;
                 string joinFiltro = string.Empty;
-                string whereFiltro = " where ";
+                string whereFiltro = " where tempoAtual.ano between @tempoInicio and @tempoFim ";
                 string groupByFiltro = string.Empty;
                 string orderByFiltro = string.Empty;
                 // Conexão com o banco
@@ -105,16 +105,13 @@ namespace DAO
                             groupByFiltro = " local.nome_mesorregiao           ,local.nome_estado       ,local.geocodigo_mesorregiao,   ";
                         }
                         break;
-                    // The select here has no cultura_agricola.nome, so the result has no "Cultura"
-                    // column. The common group by still includes nome, so each crop still gets its
-                    // own row.
                     case Util.EscalaLocal.Estado:
                         selectFiltro = "   tempoAtual.ano  ";
                         if (!sumarizarPorLocal)
                         {
                             selectFiltro += " ,local.nome_estado         ,local.geocodigo_estado   ";
                         }
-                        selectFiltro += "   ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as total_variacao_area_perdida           ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as media_variacao_area_perdida        ";
+                        selectFiltro += "   ,cultura_agricola.nome     ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as total_variacao_area_perdida           ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as media_variacao_area_perdida        ";
 
                         if (!sumarizarPorLocal)
                         {
@@ -168,10 +165,10 @@ namespace DAO
                     qntNomeGeoCod = arrNomeLocal.Length;
                 }
 
-                // Produces "( a or b or c )". The opening parenthesis comes before the first term
-                // and the closing one after the last, so the location terms form a single
-                // condition. Two geocodes give "( geocodigo_estado = 11 or geocodigo_estado = 12
-                // )".
+                // Produces "and ( a or b or c )" after the period. The opening parenthesis comes
+                // before the first term and the closing one after the last, so the location terms
+                // form a single condition. Two geocodes give "and ( geocodigo_estado = 11 or
+                // geocodigo_estado = 12 )".
                 for (int i = 0; i < qntNomeGeoCod; i++)
                 {
                     if (i > 0)
@@ -180,7 +177,7 @@ namespace DAO
                     }
                     else
                     {
-                        whereFiltro += " (";
+                        whereFiltro += " and (";
                     }
 
                     switch (escalaAgrupamento)
@@ -217,7 +214,7 @@ namespace DAO
                 /**************************FILTRO POR CULTURA AGRICOLA***********************************************/
                 int qntCulturas = 0;
                 // The culture count comes from the id array when it is present, otherwise from the
-                // type array. The loop below still checks each array on its own for every index.
+                // type array. An index with an id filters on the id, otherwise on its type.
                 if (arrIdCultura != null && arrIdCultura.Length > 0)
                     qntCulturas = arrIdCultura.Length;
                 else if (arrTipoCultura != null && arrTipoCultura.Length > 0)
@@ -225,9 +222,8 @@ namespace DAO
 
                 for (int i = 0; i < qntCulturas; i++)
                 {
-                    // Null ids are skipped. Their index still counts, so the "and (" opener is
-                    // written only when index 0 holds a value, and the ")" closer only when the
-                    // last index does.
+                    // A null id falls to the type at its index below. Either way the "and (" opener
+                    // is written only at index 0, and the ")" closer only at the last index.
                     if (arrIdCultura != null && arrIdCultura[i].HasValue)
                     {
                         if (i > 0)
@@ -245,7 +241,7 @@ namespace DAO
 
                     // The enum is mapped to the text stored in cultura_agricola.tipo. Temporário
                     // matches the feminine 'Temporária', while Permanente matches unchanged.
-                    if (arrTipoCultura != null)
+                    else if (arrTipoCultura != null)
                     {
                         switch (arrTipoCultura[i])
                         {
@@ -330,7 +326,7 @@ namespace DAO
                 // works because any one scale produces only one of the two sets, and DataTable
                 // column names must be unique.
                 if (retdt.Columns.Contains("total_variacao_producao"))
-                    retdt.Columns["total_variacao_producao"].ColumnName = "Variação anual da produção\n(hectare)";
+                    retdt.Columns["total_variacao_producao"].ColumnName = "Variação anual da produção\n(tonelada)";
                 if (retdt.Columns.Contains("total_variacao_valor_monetario"))
                     retdt.Columns["total_variacao_valor_monetario"].ColumnName = "Variação anual do valor da produção";
                 if (retdt.Columns.Contains("total_variacao_area_destinada_colheita"))

@@ -32,7 +32,7 @@ namespace DAO
                 sqlda = new System.Data.SqlClient.SqlDataAdapter(sqlcommand);
                 string select = string.Empty;
                 string from = string.Empty;
-                string where = " where ";
+                string where = " where tempoAtual.ano between @tempoInicio and @tempoFim ";
                 string group = string.Empty;
                 string order = string.Empty;
 
@@ -209,8 +209,9 @@ namespace DAO
                     comprimentoArrayLocal = arrNomeLocal.Length;
                 }
 
-                // All place conditions are joined with "or" inside one pair of parentheses. The
-                // opening parenthesis is added on the first pass and the closing one on the last.
+                // All place conditions are joined with "or" inside one pair of parentheses, after
+                // the period. The opening parenthesis is added on the first pass and the closing one
+                // on the last.
                 for (int i = 0; i < comprimentoArrayLocal; i++)
                 {
                             if (i > 0)
@@ -219,7 +220,7 @@ namespace DAO
                             }
                             else
                             {
-                                where += " (";
+                                where += " and (";
                             }
 
                             switch (escalaAgrupamento)
@@ -262,8 +263,6 @@ namespace DAO
                 sqlcommand.CommandText +=
                     string.Format(" select {0} from dado_local {1} {2} {3} {4}",
                         select, from, where, group, order);
-                // These two parameters are added to the command even though the built text does
-                // not refer to them.
                 sqlcommand.Parameters.Add("@tempoInicio", System.Data.SqlDbType.Int).Value = periodoInicio;
                 sqlcommand.Parameters.Add("@tempoFim", System.Data.SqlDbType.Int).Value = periodoFim;
 
