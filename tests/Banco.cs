@@ -21,12 +21,6 @@ namespace DAO.Tests
             persistencia.SqlConnection.Close();
         }
 
-        /// <summary>A Persistencia as the program creates it, with its connection open.</summary>
-        public static Persistencia Abrir()
-        {
-            return new Persistencia(Conexao);
-        }
-
         public static void Executar(Persistencia persistencia, string sql)
         {
             using (SqlCommand comando = new SqlCommand(sql, persistencia.SqlConnection)) comando.ExecuteNonQuery();
@@ -49,6 +43,19 @@ namespace DAO.Tests
         public static double[] Numeros(DataTable tabela, string coluna)
         {
             return Array.ConvertAll(Coluna(tabela, coluna), v => v == null ? double.NaN : Convert.ToDouble(v));
+        }
+    }
+
+    /// <summary>Each test gets one Persistencia, created as the program creates it, and closes its
+    /// connection at the end.</summary>
+    [Collection("Banco")]
+    public abstract class TesteBanco : IDisposable
+    {
+        protected Persistencia persistencia = new Persistencia(Banco.Conexao);
+
+        public void Dispose()
+        {
+            persistencia.SqlConnection.Close();
         }
     }
 

@@ -7,20 +7,18 @@ using Xunit;
 
 namespace DAO.Tests
 {
-    [Collection("Banco")]
-    public class EstacaoClimaTests
+    public class EstacaoClimaTests : TesteBanco
     {
         static readonly Util.Amostragem[] Amostragens = new Util.Amostragem[8];
 
         /// <summary>EstacaoDAO's long selectEstacao with one climate filter, given by its position
         /// (temp, prec, etp, arm, etr, alt, def, exc), over the months inicio to fim.</summary>
-        static DataTable Estacoes(int[] geocodigos, string[] nomes, Util.EscalaLocal escala, int inicio, int fim,
+        DataTable Estacoes(int[] geocodigos, string[] nomes, Util.EscalaLocal escala, int inicio, int fim,
             int posicao, Util.Amostragem amostragem, string filtro)
         {
             Util.Amostragem[] a = (Util.Amostragem[])Amostragens.Clone();
             string[] f = Enumerable.Repeat(string.Empty, 8).ToArray();
             if (posicao >= 0) { a[posicao] = amostragem; f[posicao] = filtro; }
-            Persistencia persistencia = Banco.Abrir();
             return new EstacaoDAO(ref persistencia).selectEstacao(geocodigos, nomes, escala, inicio, fim,
                 a[0], a[1], a[2], a[3], a[4], a[5], a[6], a[7], f[0], f[1], f[2], f[3], f[4], f[5], f[6], f[7]);
         }
@@ -74,7 +72,6 @@ namespace DAO.Tests
         [Fact]
         public void J10_clima_mensal_de_uma_estacao()
         {
-            Persistencia persistencia = Banco.Abrir();
             DataTable clima = new ClimaDAO(ref persistencia).selectClima(new Guid("60000000-0000-0000-0000-000000000001"));
 
             Assert.Equal(new[] { "id", "Mês", "Temperatura média\n(ºC)", "Precipitação\n(milímetro)", "Evapotranspiração potencial\n(milímetro)",

@@ -7,12 +7,9 @@ using Xunit;
 
 namespace DAO.Tests
 {
-    [Collection("Banco")]
-    public class GradesTests
+    public class GradesTests : TesteBanco
     {
         static readonly Guid Soja = new Guid("40000000-0000-0000-0000-000000000001");
-
-        static Persistencia Abrir() { return Banco.Abrir(); }
 
         static double Valor(DataTable tabela, int linha, string coluna)
         {
@@ -22,7 +19,6 @@ namespace DAO.Tests
         [Fact]
         public void J11_manejo_de_um_municipio_no_periodo()
         {
-            Persistencia persistencia = Abrir();
             ManejoDAO dao = new ManejoDAO(ref persistencia);
 
             DataTable manejo = dao.selectManejoGrid(new[] { 5103403 }, null, Util.EscalaLocal.Municipio, 2001, 2002, false);
@@ -51,7 +47,6 @@ namespace DAO.Tests
         [Fact]
         public void J12_producao_agricola_por_lugar_cultura_e_ano()
         {
-            Persistencia persistencia = Abrir();
             ProducaoAgriculturaDAO dao = new ProducaoAgriculturaDAO(ref persistencia);
 
             // an id wins over the type at the same index
@@ -85,7 +80,6 @@ namespace DAO.Tests
         [Fact]
         public void J13_rebanho_taxa_de_lotacao_e_poupa_terra()
         {
-            Persistencia persistencia = Abrir();
             ProducaoPecuariaDAO dao = new ProducaoPecuariaDAO(ref persistencia);
 
             DataTable cuiaba = dao.selectProducaoPecuaria(new[] { 5103403 }, null, Util.EscalaLocal.municipio, 2001, 2002, false);
@@ -111,7 +105,6 @@ namespace DAO.Tests
         [Fact]
         public void J14_indice_de_vulnerabilidade_social_por_lugar_e_ano()
         {
-            Persistencia persistencia = Abrir();
             IndiceVulnerabilidadeSocialDAO dao = new IndiceVulnerabilidadeSocialDAO(ref persistencia);
 
             DataTable cuiaba = dao.selectIndiceVulnerabilidadeSocial(new[] { 5103403 }, null, Util.EscalaLocal.MUNICIPIO, 2000, 2010, false);
@@ -143,7 +136,6 @@ namespace DAO.Tests
             int[] geocodigos = regiao == null ? new[] { geocodigo } : null;
             string[] nomes = { regiao };
             bool so = escala == Util.EscalaLocal.Municipio;
-            Persistencia persistencia = Abrir();
 
             DataTable manejo = new ManejoDAO(ref persistencia).selectManejoGrid(geocodigos, nomes, escala, 2001, 2001, false);
             DataTable pecuaria = new ProducaoPecuariaDAO(ref persistencia).selectProducaoPecuaria(geocodigos, nomes, escala, 2001, 2001, false);

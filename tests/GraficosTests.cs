@@ -7,16 +7,14 @@ using Xunit;
 
 namespace DAO.Tests
 {
-    [Collection("Banco")]
-    public class GraficosTests
+    public class GraficosTests : TesteBanco
     {
         static readonly Guid Soja = new Guid("40000000-0000-0000-0000-000000000001");
         static readonly Guid EstacaoCuiaba = new Guid("60000000-0000-0000-0000-000000000001");
         static readonly Guid EstacaoBelem = new Guid("60000000-0000-0000-0000-000000000002");
 
-        static GraficosDAO Dao()
+        GraficosDAO Dao()
         {
-            Persistencia persistencia = Banco.Abrir();
             return new GraficosDAO(ref persistencia);
         }
 

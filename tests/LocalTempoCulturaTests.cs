@@ -6,13 +6,11 @@ using Xunit;
 
 namespace DAO.Tests
 {
-    [Collection("Banco")]
-    public class LocalTempoCulturaTests
+    public class LocalTempoCulturaTests : TesteBanco
     {
         [Fact]
         public void J1_listas_de_lugares_de_cada_escala()
         {
-            Persistencia persistencia = Banco.Abrir();
             LocalDAO dao = new LocalDAO(ref persistencia);
 
             Assert.Equal(new object[] { "Belém", "Cuiabá", "Várzea Grande" }, Banco.Coluna(dao.listaMunicipios(), "nome_municipio"));
@@ -30,7 +28,6 @@ namespace DAO.Tests
         [InlineData(Util.EscalaLocal.Regiao, 0, "Centro-Oeste", new[] { "Cuiabá", "Várzea Grande" })]
         public void J2_selectLocal_pelo_geocodigo_ou_pelo_nome_da_regiao(Util.EscalaLocal escala, int geocodigo, string regiao, string[] municipios)
         {
-            Persistencia persistencia = Banco.Abrir();
             DataTable locais = new LocalDAO(ref persistencia).selectLocal(new int?[] { geocodigo }, new[] { regiao }, escala);
 
             Assert.Equal(municipios, Array.ConvertAll(Banco.Coluna(locais, "Município"), v => (string)v));
@@ -46,14 +43,12 @@ namespace DAO.Tests
         [InlineData(Util.EscalaLocal.Estado, 99, "")]
         public void J3_selectNomeLocal_com_a_UF_abaixo_do_estado(Util.EscalaLocal escala, int geocodigo, string nome)
         {
-            Persistencia persistencia = Banco.Abrir();
             Assert.Equal(nome, new LocalDAO(ref persistencia).selectNomeLocal(geocodigo, escala));
         }
 
         [Fact]
         public void J5_anos_e_meses_que_se_podem_escolher()
         {
-            Persistencia persistencia = Banco.Abrir();
             TempoDAO dao = new TempoDAO(ref persistencia);
             Banco.Executar(persistencia, "insert into tempo (id, tipo, ano) values ('20000000-0000-0000-0000-000000001995', 'Anual', 1995)");
             try
@@ -81,7 +76,6 @@ namespace DAO.Tests
         [Fact]
         public void J6_culturas_de_um_tipo()
         {
-            Persistencia persistencia = Banco.Abrir();
             CulturaAgricolaDAO dao = new CulturaAgricolaDAO(ref persistencia);
 
             Assert.Equal(new object[] { "Milho", "Soja" }, Banco.Coluna(dao.selectCulturaAgricola(Util.TipoCultura.Temporaria), "nome"));
@@ -97,7 +91,6 @@ namespace DAO.Tests
         [InlineData(Util.EscalaLocal.status_nomeamento, 0, "Centro-Oeste", Util.TipoCultura.Permanente, new[] { "Café", "Laranja" })]
         public void J7_culturas_plantadas_num_lugar(Util.EscalaLocal escala, int geocodigo, string regiao, Util.TipoCultura tipo, string[] culturas)
         {
-            Persistencia persistencia = Banco.Abrir();
             DataTable plantadas = new CulturaAgricolaDAO(ref persistencia).selectCulturaAgricola(
                 new Guid?[] { null }, new[] { tipo }, geocodigo, regiao, escala);
 
@@ -107,7 +100,6 @@ namespace DAO.Tests
         [Fact]
         public void J7_culturas_pelo_id_e_sem_filtro_de_cultura()
         {
-            Persistencia persistencia = Banco.Abrir();
             CulturaAgricolaDAO dao = new CulturaAgricolaDAO(ref persistencia);
             Guid soja = new Guid("40000000-0000-0000-0000-000000000001"), cafe = new Guid("40000000-0000-0000-0000-000000000003");
 
@@ -120,7 +112,6 @@ namespace DAO.Tests
         [Fact]
         public void J8_estacoes_de_um_lugar()
         {
-            Persistencia persistencia = Banco.Abrir();
             EstacaoDAO dao = new EstacaoDAO(ref persistencia);
             Guid cuiaba = new Guid("60000000-0000-0000-0000-000000000001");
 
