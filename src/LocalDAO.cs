@@ -392,26 +392,38 @@ namespace DAO
                         }
                     }
 
-                    //Valores do "Incremento do Volume da Produção da Agricultura Temporária/Permanente"
-                    for (int i = 0; i < amostragemIncrementoProducaoAgricola.Length; i++)
+                    //Valores do "Incremento do Volume da Produção", do "Valor da Produção", da "Área Destinada a Colheita",
+                    //da "Área Colhida" e da "Área Perdida" da Agricultura Temporária/Permanente
+                    Util.Amostragem[][] amostragemIncremento = { amostragemIncrementoProducaoAgricola, amostragemIncrementoValorProducaoAgricola,
+                        amostragemIncrementoAreaPlantada, amostragemIncrementoAreaColhida, amostragemIncrementoAreaPerdida };
+                    String[][] filtroIncremento = { filtroIncrementoProducaoAgricola, filtroIncrementoValorProducaoAgricola,
+                        filtroIncrementoAreaPlantada, filtroIncrementoAreaColhida, filtroIncrementoAreaPerdida };
+                    String[] campoIncremento = { "{0}.producao", "{0}.valor_monetario", "{0}.area_destinada_colheita", "{0}.area_colhida",
+                        "({0}.area_destinada_colheita - {0}.area_colhida)" };
+                    for (int n = 0; n < campoIncremento.Length; n++)
                     {
-                        if (filtroIncrementoProducaoAgricola[i] != String.Empty)
+                        for (int i = 0; i < amostragemIncremento[n].Length; i++)
                         {
-                            left_outer_join_local += String.Format(" left outer join producao_agricultura producaoAnterior{0} on producaoAnterior{0}.id = dadoProducaoAnterior.id  ", i.ToString());
-                            switch (amostragemIncrementoProducaoAgricola[i])
+                            if (filtroIncremento[n][i] != String.Empty)
                             {
-                                case Util.Amostragem.Nenhum:
-                                    if (where != String.Empty) where += " and ";
-                                    where += String.Format(" (producao_agricultura{1}.producao - producaoAnterior{1}.producao) {0} ", filtroIncrementoProducaoAgricola[i], i.ToString());
-                                    break;
-                                case Util.Amostragem.Media:
-                                    if (having != String.Empty) having += " and ";
-                                    having += String.Format(" avg(cast((producao_agricultura{1}.producao - producaoAnterior{1}.producao) as numeric(38,2))) {0} ", filtroIncrementoProducaoAgricola[i], i.ToString());
-                                    break;
-                                case Util.Amostragem.Soma:
-                                    if (having != String.Empty) having += " and ";
-                                    having += String.Format(" sum(cast((producao_agricultura{1}.producao - producaoAnterior{1}.producao) as numeric(38,2))) {0} ", filtroIncrementoProducaoAgricola[i], i.ToString());
-                                    break;
+                                String producaoAnterior = String.Format(" left outer join producao_agricultura producaoAnterior{0} on producaoAnterior{0}.id = dadoProducaoAnterior.id and producaoAnterior{0}.idcultura = producao_agricultura{0}.idcultura ", i.ToString());
+                                if (!left_outer_join_local.Contains(producaoAnterior)) left_outer_join_local += producaoAnterior;
+                                String incremento = String.Format("({0} - {1})", String.Format(campoIncremento[n], "producao_agricultura" + i), String.Format(campoIncremento[n], "producaoAnterior" + i));
+                                switch (amostragemIncremento[n][i])
+                                {
+                                    case Util.Amostragem.Nenhum:
+                                        if (where != String.Empty) where += " and ";
+                                        where += String.Format(" {1} {0} ", filtroIncremento[n][i], incremento);
+                                        break;
+                                    case Util.Amostragem.Media:
+                                        if (having != String.Empty) having += " and ";
+                                        having += String.Format(" avg(cast({1} as numeric(38,2))) {0} ", filtroIncremento[n][i], incremento);
+                                        break;
+                                    case Util.Amostragem.Soma:
+                                        if (having != String.Empty) having += " and ";
+                                        having += String.Format(" sum(cast({1} as numeric(38,2))) {0} ", filtroIncremento[n][i], incremento);
+                                        break;
+                                }
                             }
                         }
                     }
@@ -472,8 +484,8 @@ namespace DAO
                             {
                                 switch (tipoCultura[i])
                                 {
-                                    case Util.TipoCultura.Permanente: where += String.Format(" c{0}.tipo = '{1}' and ", i.ToString(), tipoCultura[i]); break;
-                                    case Util.TipoCultura.Temporaria: where += String.Format(" c{0}.tipo = '{1}' and ", i.ToString(), tipoCultura[i]); break;
+                                    case Util.TipoCultura.Permanente: where += String.Format(" c{0}.tipo = 'Permanente' and ", i.ToString()); break;
+                                    case Util.TipoCultura.Temporaria: where += String.Format(" c{0}.tipo = 'Temporária' and ", i.ToString()); break;
                                 }
                             }
 
@@ -550,6 +562,10 @@ namespace DAO
                     //Valores do "Incremento na Produção da Pecuária"
                     if (filtroPecuariaIncrementoProducao != String.Empty)
                     {
+                        if (!inner_join_local.Contains(" inner join producao_pecuaria on producao_pecuaria.id = dadoProducao.id  "))
+                        {
+                            inner_join_local += " inner join producao_pecuaria on producao_pecuaria.id = dadoProducao.id  ";
+                        }
                         left_outer_join_local += " left outer join producao_pecuaria pecuariaAnterior on pecuariaAnterior.id = dadoProducaoAnterior.id";
                         switch (amostragemPecuariaIncrementoProducao)
                         {
@@ -997,10 +1013,12 @@ namespace DAO
                     String subquery = String.Empty;
 
                     if (escalaAgrupamento != Util.EscalaLocal.Municipio &&
-                        (amostragemIVSGeral == Util.Amostragem.Media || amostragemIVSCapitalHumano == Util.Amostragem.Media ||
-                        amostragemIVSTrabalhoRenda == Util.Amostragem.Media || amostragemIVSInfraestruturaUrbana == Util.Amostragem.Media))
+                        ((filtroIVSGeral != String.Empty && amostragemIVSGeral == Util.Amostragem.Nenhum) ||
+                        (filtroIVSCapitalHumano != String.Empty && amostragemIVSCapitalHumano == Util.Amostragem.Nenhum) ||
+                        (filtroIVSTrabalhoRenda != String.Empty && amostragemIVSTrabalhoRenda == Util.Amostragem.Nenhum) ||
+                        (filtroIVSInfraestruturaUrbana != String.Empty && amostragemIVSInfraestruturaUrbana == Util.Amostragem.Nenhum)))
                     {
-                        if (subquery != String.Empty) subquery = " and ";
+                        if (where != String.Empty) subquery = " and ";
                         switch(escalaAgrupamento)
                         {
                             case Util.EscalaLocal.Microrregiao:
@@ -1077,8 +1095,9 @@ namespace DAO
                             case Util.Amostragem.Nenhum:
                                 if (escalaAgrupamento != Util.EscalaLocal.Municipio)
                                 {
+                                    if (!subquery.EndsWith("having ")) subquery += " and ";
                                     subquery += String.Format(
-                                        @"   cast(avg(ivs.capital_humano) as numeric (38,2)) {0})        ", filtroIVSCapitalHumano);
+                                        @"   cast(avg(ivs.capital_humano) as numeric (38,2)) {0}        ", filtroIVSCapitalHumano);
                                 }
                                 else
                                 {
@@ -1099,9 +1118,9 @@ namespace DAO
                             case Util.Amostragem.Nenhum:
                                 if (escalaAgrupamento != Util.EscalaLocal.Municipio)
                                 {
-                                    if (amostragemIVSCapitalHumano == Util.Amostragem.Media) subquery += " and ";
+                                    if (!subquery.EndsWith("having ")) subquery += " and ";
                                     subquery += String.Format(
-                                        @"   cast(avg(ivs.geral) as numeric (38,2)) {0})        ", filtroIVSGeral);   
+                                        @"   cast(avg(ivs.geral) as numeric (38,2)) {0}        ", filtroIVSGeral);
                                 }
                                 else
                                 {
@@ -1122,9 +1141,9 @@ namespace DAO
                             case Util.Amostragem.Nenhum:
                                 if (escalaAgrupamento != Util.EscalaLocal.Municipio)
                                 {
-                                    if (amostragemIVSCapitalHumano == Util.Amostragem.Media || amostragemIVSGeral == Util.Amostragem.Media) subquery += " and ";
+                                    if (!subquery.EndsWith("having ")) subquery += " and ";
                                     subquery += String.Format(
-                                        @"   cast(avg(ivs.infraestrutura_urbana) as numeric (38,2)) {0})        ", filtroIVSInfraestruturaUrbana);
+                                        @"   cast(avg(ivs.infraestrutura_urbana) as numeric (38,2)) {0}        ", filtroIVSInfraestruturaUrbana);
                                 }
                                 else
                                 {
@@ -1145,9 +1164,9 @@ namespace DAO
                             case Util.Amostragem.Nenhum:
                                 if (escalaAgrupamento != Util.EscalaLocal.Municipio)
                                 {
-                                    if (amostragemIVSCapitalHumano == Util.Amostragem.Media || amostragemIVSGeral == Util.Amostragem.Media || amostragemIVSInfraestruturaUrbana == Util.Amostragem.Media) subquery += " and ";
+                                    if (!subquery.EndsWith("having ")) subquery += " and ";
                                         subquery += String.Format(
-                                            @"   cast(avg(ivs.trabalho_renda) as numeric (38,2)) {0})        ", filtroIVSTrabalhoRenda);
+                                            @"   cast(avg(ivs.trabalho_renda) as numeric (38,2)) {0}        ", filtroIVSTrabalhoRenda);
                                 }
                                 else
                                 {
@@ -1162,14 +1181,10 @@ namespace DAO
                         }
                     }
 
-                    if (escalaAgrupamento != Util.EscalaLocal.Municipio)
+                    if (subquery != String.Empty)
                     {
-                        if (amostragemIVSCapitalHumano == Util.Amostragem.Media || amostragemIVSGeral == Util.Amostragem.Media ||
-                        amostragemIVSInfraestruturaUrbana == Util.Amostragem.Media || amostragemIVSTrabalhoRenda == Util.Amostragem.Media)
-                        {
-                            subquery += ")";
-                            where += subquery;
-                        }
+                        subquery += ")";
+                        where += subquery;
                     }
 
                     if (where != String.Empty) where += " and ";
@@ -1179,10 +1194,6 @@ namespace DAO
                 #endregion                
 
                 #region Colocando os inner join e o where nas cláusulas
-                if (inner_join_local != String.Empty)
-                {
-                    inner_join_local = String.Format(" inner join dado_local on dado_local.idlocal = local.id {0}", inner_join_local);
-                }
                 if (where != String.Empty)
                 {
                     where = String.Format(" where {0}", where);
