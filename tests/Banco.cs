@@ -33,6 +33,11 @@ namespace DAO.Tests
             return valores;
         }
 
+        public static double Valor(DataTable tabela, int linha, string coluna)
+        {
+            return Convert.ToDouble(tabela.Rows[linha][coluna]);
+        }
+
         public static string[] Cabecalhos(DataTable tabela)
         {
             string[] nomes = new string[tabela.Columns.Count];

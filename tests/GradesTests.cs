@@ -11,11 +11,6 @@ namespace DAO.Tests
     {
         static readonly Guid Soja = new Guid("40000000-0000-0000-0000-000000000001");
 
-        static double Valor(DataTable tabela, int linha, string coluna)
-        {
-            return Convert.ToDouble(tabela.Rows[linha][coluna]);
-        }
-
         [Fact]
         public void J11_manejo_de_um_municipio_no_periodo()
         {
@@ -86,14 +81,14 @@ namespace DAO.Tests
             Assert.Equal(new object[] { 2001, 2002 }, Banco.Coluna(cuiaba, "Ano"));
             Assert.Equal(new double[] { 385000, 420000 }, Banco.Numeros(cuiaba, "Produção (cabeças)"));
             Assert.Equal(new double[] { 35000, 35000 }, Banco.Numeros(cuiaba, "Variação anual da produção\n(cabeças)"));
-            Assert.Equal(1.2, Valor(cuiaba, 1, "Taxa de lotação\n(U.A/hectare)"), 9);
-            Assert.Equal(2.1, Valor(cuiaba, 1, "Taxa de lotação - Potencial de aumento\n(3.3 U.A/hectare)"), 9);
-            Assert.Equal(612500, Valor(cuiaba, 1, "Poupa Terra (3.3 U.A/hectare)\n(hectare)"), 6);
-            Assert.Equal(1200, Valor(cuiaba, 0, "Intensificação da pastagem\n(hectare)"));
+            Assert.Equal(1.2, Banco.Valor(cuiaba, 1, "Taxa de lotação\n(U.A/hectare)"), 9);
+            Assert.Equal(2.1, Banco.Valor(cuiaba, 1, "Taxa de lotação - Potencial de aumento\n(3.3 U.A/hectare)"), 9);
+            Assert.Equal(612500, Banco.Valor(cuiaba, 1, "Poupa Terra (3.3 U.A/hectare)\n(hectare)"), 6);
+            Assert.Equal(1200, Banco.Valor(cuiaba, 0, "Intensificação da pastagem\n(hectare)"));
 
             DataTable estado = dao.selectProducaoPecuaria(new[] { 51 }, null, Util.EscalaLocal.estado, 2001, 2001, false);
             Assert.Equal(new double[] { 442000, 44500, 22250 }, new[] { "Produção (cabeças)", "Variação anual da produção\n(cabeças)",
-                "Variação anual da produção\nMédia por município (cabeças)" }.Select(c => Valor(estado, 0, c)));
+                "Variação anual da produção\nMédia por município (cabeças)" }.Select(c => Banco.Valor(estado, 0, c)));
 
             DataTable total = dao.selectProducaoPecuaria(null, null, Util.EscalaLocal.regiao, 2001, 2001, true);
             Assert.Equal(new double[] { 452500 }, Banco.Numeros(total, "Produção (cabeças)"));
@@ -115,13 +110,13 @@ namespace DAO.Tests
 
             DataTable estado = dao.selectIndiceVulnerabilidadeSocial(new[] { 51 }, null, Util.EscalaLocal.ESTADO, 2000, 2010, false);
             Assert.Equal(new object[] { "Mato Grosso", "Mato Grosso" }, Banco.Coluna(estado, "Estado"));
-            Assert.Equal(0.35, Valor(estado, 0, "IVS - Geral"), 9);
-            Assert.Equal(0.26, Valor(estado, 1, "IVS - Geral"), 9);
+            Assert.Equal(0.35, Banco.Valor(estado, 0, "IVS - Geral"), 9);
+            Assert.Equal(0.26, Banco.Valor(estado, 1, "IVS - Geral"), 9);
 
             Assert.Empty(dao.selectIndiceVulnerabilidadeSocial(new[] { 5103403, 1501402 }, null, Util.EscalaLocal.MUNICIPIO, 2001, 2002, false).Rows);
             DataTable total = dao.selectIndiceVulnerabilidadeSocial(null, null, Util.EscalaLocal.MUNICIPIO, 2000, 2000, true);
             Assert.Equal(1, total.Rows.Count);
-            Assert.Equal((0.30 + 0.40 + 0.45) / 3, Valor(total, 0, "IVS - Geral"), 9);
+            Assert.Equal((0.30 + 0.40 + 0.45) / 3, Banco.Valor(total, 0, "IVS - Geral"), 9);
         }
 
         /// <summary>Cuiabá alone at municipality scale; Cuiabá and Várzea Grande together above it.</summary>
@@ -145,11 +140,11 @@ namespace DAO.Tests
 
             foreach (DataTable tabela in new[] { manejo, pecuaria, agricultura, ivs })
                 Assert.Equal(new object[] { nome }, Banco.Coluna(tabela, coluna));
-            Assert.Equal(so ? 120000 : 151000, Valor(manejo, 0, so ? "Área desmatada\n(hectare)" : "Área desmatada total\n(hectare)"));
-            Assert.Equal(so ? 385000 : 442000, Valor(pecuaria, 0, "Produção (cabeças)"));
+            Assert.Equal(so ? 120000 : 151000, Banco.Valor(manejo, 0, so ? "Área desmatada\n(hectare)" : "Área desmatada total\n(hectare)"));
+            Assert.Equal(so ? 385000 : 442000, Banco.Valor(pecuaria, 0, "Produção (cabeças)"));
             Assert.Equal("Soja", agricultura.Rows[0]["Cultura"]);
-            Assert.Equal(so ? 1100 : 1600, Valor(agricultura, 0, "Produção (tonelada)"));
-            Assert.Equal(so ? 0.22 : 0.26, Valor(ivs, 0, "IVS - Geral"), 9);
+            Assert.Equal(so ? 1100 : 1600, Banco.Valor(agricultura, 0, "Produção (tonelada)"));
+            Assert.Equal(so ? 0.22 : 0.26, Banco.Valor(ivs, 0, "IVS - Geral"), 9);
         }
     }
 }

@@ -18,11 +18,6 @@ namespace DAO.Tests
             return new GraficosDAO(ref persistencia);
         }
 
-        static double Valor(DataTable tabela, int linha, string coluna)
-        {
-            return Convert.ToDouble(tabela.Rows[linha][coluna]);
-        }
-
         [Fact]
         public void J15_nome_do_lugar_para_o_titulo()
         {
@@ -46,11 +41,11 @@ namespace DAO.Tests
         {
             DataTable pecuaria = Dao().selectEvolucaoManejoPecuaria(5103403, null, Util.EscalaLocal.Municipio).ToTable();
             Assert.Equal(new double[] { 350000, 385000, 420000, 455000 }, Banco.Numeros(pecuaria, "producao_pecuaria"));
-            Assert.Equal(20000, Valor(pecuaria, 1, "variacao_anual"));
+            Assert.Equal(20000, Banco.Valor(pecuaria, 1, "variacao_anual"));
 
             DataTable agricultura = Dao().selectEvolucaoManejoAgricultura(5103403, null, "Soja", Util.EscalaLocal.Municipio).ToTable();
             Assert.Equal(new double[] { 400, 440, 520, 800 }, Banco.Numeros(agricultura, "area_colhida"));
-            Assert.Equal(30000, Valor(agricultura, 2, "variacao_anual"));
+            Assert.Equal(30000, Banco.Valor(agricultura, 2, "variacao_anual"));
         }
 
         [Fact]
@@ -59,7 +54,7 @@ namespace DAO.Tests
             DataTable area = Dao().selectEvolucaoAgriculturaArea(5103403, null, Util.EscalaLocal.Municipio, "Café").ToTable();
             Assert.Equal(new double[] { 20, 22, 16, 28 }, Banco.Numeros(area, "area_colhida"));
             Assert.Equal(new double[] { 25, 27.5, 20, 35 }, Banco.Numeros(area, "area_destinada_colheita"));
-            Assert.Equal(5, Valor(area, 0, "area_perdida"), 6);
+            Assert.Equal(5, Banco.Valor(area, 0, "area_perdida"), 6);
 
             DataTable producao = Dao().selectEvolucaoAgriculturaProducao(5103403, null, Util.EscalaLocal.Municipio, "Café").ToTable();
             Assert.Equal(new double[] { 50, 55, 40, 70 }, Banco.Numeros(producao, "producao"));
@@ -82,7 +77,7 @@ namespace DAO.Tests
 
             Assert.Equal(Enumerable.Range(1, 12).Cast<object>(), Banco.Coluna(clima, "indice_mes"));
             Assert.Equal("Janeiro", clima.Rows[0]["mes"]);
-            Assert.Equal(new double[] { 23.9, 12, 90 }, new[] { "temp", "prec", "etp" }.Select(c => Valor(clima, 6, c)));
+            Assert.Equal(new double[] { 23.9, 12, 90 }, new[] { "temp", "prec", "etp" }.Select(c => Banco.Valor(clima, 6, c)));
         }
 
         [Fact]
@@ -90,14 +85,14 @@ namespace DAO.Tests
         {
             DataTable simples = Dao().selectBalancoHidricoExtratoSimples(5103403, null, Util.EscalaLocal.Municipio, "Cuiabá (151").ToTable();
             Assert.Equal(Enumerable.Range(1, 12).Cast<object>(), Banco.Coluna(simples, "indice_mes"));
-            Assert.Equal(-78, Valor(simples, 6, "def"));
-            Assert.Equal(36, Valor(simples, 0, "exc"));
+            Assert.Equal(-78, Banco.Valor(simples, 6, "def"));
+            Assert.Equal(36, Banco.Valor(simples, 0, "exc"));
 
             DataTable completo = Dao().selectBalancoHidricoExtratoCompleto(5103403, null, Util.EscalaLocal.Municipio, "Cuiabá (151").ToTable();
             Assert.Equal(Enumerable.Range(1, 12).Cast<object>(), Banco.Coluna(completo, "indice_mes"));
-            Assert.Equal(new double[] { 35, 0 }, new[] { "rep", "ret" }.Select(c => Valor(completo, 0, c)));
-            Assert.Equal(new double[] { 0, -61 }, new[] { "rep", "ret" }.Select(c => Valor(completo, 4, c)));
-            Assert.Equal(-102, Valor(completo, 7, "def"));
+            Assert.Equal(new double[] { 35, 0 }, new[] { "rep", "ret" }.Select(c => Banco.Valor(completo, 0, c)));
+            Assert.Equal(new double[] { 0, -61 }, new[] { "rep", "ret" }.Select(c => Banco.Valor(completo, 4, c)));
+            Assert.Equal(-102, Banco.Valor(completo, 7, "def"));
         }
 
         [Fact]
@@ -117,7 +112,7 @@ namespace DAO.Tests
         {
             DataTable agua = Dao().selectBalancoHidricoEntradasSaidas(1501402, null, Util.EscalaLocal.Municipio, "Belém (10").ToTable();
             Assert.Equal(Enumerable.Range(1, 12).Cast<object>(), Banco.Coluna(agua, "indice_mes"));
-            Assert.Equal(new double[] { 125, 125, 366 }, new[] { "etr", "etp", "prec" }.Select(c => Valor(agua, 0, c)));
+            Assert.Equal(new double[] { 125, 125, 366 }, new[] { "etr", "etp", "prec" }.Select(c => Banco.Valor(agua, 0, c)));
         }
 
         [Fact]
@@ -127,21 +122,21 @@ namespace DAO.Tests
             Assert.Equal(new[] { "ano", "nomelocal", "geocodigo", "areadesmatadatotal", "areadesmatadavariacaoanual" }, Banco.Cabecalhos(manejo));
             Assert.Equal("Cuiabá - MT", manejo.Rows[0]["nomelocal"]);
             Assert.Equal(new double[] { 100000, 120000, 150000, 200000 }, Banco.Numeros(manejo, "areadesmatadatotal"));
-            Assert.Equal(30000, Valor(manejo, 2, "areadesmatadavariacaoanual"));
+            Assert.Equal(30000, Banco.Valor(manejo, 2, "areadesmatadavariacaoanual"));
 
             DataTable ivs = Dao().selectIVSRelatorio(5103403, null, Util.EscalaLocal.Municipio);
             Assert.Equal(new object[] { 2000, 2010 }, Banco.Coluna(ivs, "ano"));
             Assert.Equal(new double[] { 0.30, 0.35, 0.25, 0.30 },
-                new[] { "ivsgeral", "ivscapitalhumano", "ivstrabalhorenda", "ivsinfraestruturaurbana" }.Select(c => Valor(ivs, 0, c)));
+                new[] { "ivsgeral", "ivscapitalhumano", "ivstrabalhorenda", "ivsinfraestruturaurbana" }.Select(c => Banco.Valor(ivs, 0, c)));
 
             DataTable manejoPecuaria = Dao().selectEvolucaoManejoPecuariaRelatorio(5103403, null, Util.EscalaLocal.Municipio);
             Assert.Equal(new double[] { 350000, 385000, 420000, 455000 }, Banco.Numeros(manejoPecuaria, "producaopecuaria"));
-            Assert.Equal(20000, Valor(manejoPecuaria, 1, "areadesmatadavariacaoanual"));
+            Assert.Equal(20000, Banco.Valor(manejoPecuaria, 1, "areadesmatadavariacaoanual"));
 
             DataTable pecuaria = Dao().selectPecuariaRelatorio(5103403, null, Util.EscalaLocal.Municipio);
-            Assert.Equal(1200, Valor(pecuaria, 1, "intensificacaopasto"));
-            Assert.Equal(1.1, Valor(pecuaria, 1, "taxalotacaoatual"), 9);
-            Assert.Equal(700000, Valor(pecuaria, 1, "poupaterra"), 6);
+            Assert.Equal(1200, Banco.Valor(pecuaria, 1, "intensificacaopasto"));
+            Assert.Equal(1.1, Banco.Valor(pecuaria, 1, "taxalotacaoatual"), 9);
+            Assert.Equal(700000, Banco.Valor(pecuaria, 1, "poupaterra"), 6);
         }
 
         [Fact]
@@ -151,7 +146,7 @@ namespace DAO.Tests
             Assert.Equal(new object[] { "Soja", "Soja", "Soja", "Soja" }, Banco.Coluna(soja, "nomecultura"));
             Assert.Equal(new double[] { 20000, 440, 110, 550, 1100, 550 },
                 new[] { "areadesmatadavariacaoanual", "areacolhida", "areaperdida", "areaplantada", "producaoagricultura", "valorproducao" }
-                .Select(c => Valor(soja, 1, c)));
+                .Select(c => Banco.Valor(soja, 1, c)));
 
             DataTable permanentes = Dao().selectAgriculturaRelatorio(5103403, null, new Guid?[] { null }, new[] { Util.TipoCultura.Permanente }, Util.EscalaLocal.Municipio);
             Assert.Equal(new object[] { "Café", "Laranja" }, Banco.Coluna(permanentes, "nomecultura").Distinct());
@@ -170,9 +165,9 @@ namespace DAO.Tests
             Assert.Equal(new object[] { "Belém", "Cuiabá" }, Banco.Coluna(clima, "nomeestacao").Distinct());
             Assert.Equal(Enumerable.Range(1, 12).Cast<object>(), Banco.Coluna(clima, "indice_mes").Take(12));
             Assert.Equal("Argissolo Amarelo", clima.Rows[0]["classesolo"]);
-            Assert.Equal(75, Valor(clima, 0, "cad"));
-            Assert.Equal(-61, Valor(clima, 16, "ret"));
-            Assert.Equal(-78, Valor(clima, 18, "def"));
+            Assert.Equal(75, Banco.Valor(clima, 0, "cad"));
+            Assert.Equal(-61, Banco.Valor(clima, 16, "ret"));
+            Assert.Equal(-78, Banco.Valor(clima, 18, "def"));
 
             Assert.Equal(12, Dao().selectClimaRelatorio(new Guid?[] { EstacaoCuiaba }).Rows.Count);
         }
@@ -208,23 +203,23 @@ namespace DAO.Tests
                 Assert.Equal(tabela.TableName == "Índice de vulnerabilidade social" ? 2 : 4, tabela.Rows.Count);
             }
 
-            Assert.Equal(so ? 120000 : 151000, Valor(porAno[0], 1, "area_desmatada"));
-            Assert.Equal(so ? 20000 : 21000, Valor(porAno[0], 1, "variacao_anual"));
-            Assert.Equal(so ? 385000 : 442000, Valor(porAno[1], 1, "producao_pecuaria"));
-            Assert.Equal(so ? 20000 : 21000, Valor(porAno[2], 1, "variacao_anual"));
-            Assert.Equal(so ? 440 : 640, Valor(porAno[3], 1, "area_colhida"), 6);
-            Assert.Equal(so ? 1100 : 1600, Valor(porAno[4], 1, "producao"));
-            Assert.Equal(so ? 550 : 800, Valor(porAno[5], 1, "valor_monetario"));
-            Assert.Equal(so ? 0.22 : 0.26, Valor(porAno[6], 1, "ivsgeral"), 9);
-            Assert.Equal(so ? 385000 : 442000, Valor(porAno[7], 1, "producaopecuaria"));
-            Assert.Equal(so ? 1200 : 1500, Valor(porAno[8], 1, "intensificacaopasto"));
-            Assert.Equal(so ? 1.1 : 442000.0 / 445000, Valor(porAno[8], 1, "taxalotacaoatual"), 9);
-            Assert.Equal(so ? 1100 : 1600, Valor(porAno[9], 1, "producaoagricultura"));
+            Assert.Equal(so ? 120000 : 151000, Banco.Valor(porAno[0], 1, "area_desmatada"));
+            Assert.Equal(so ? 20000 : 21000, Banco.Valor(porAno[0], 1, "variacao_anual"));
+            Assert.Equal(so ? 385000 : 442000, Banco.Valor(porAno[1], 1, "producao_pecuaria"));
+            Assert.Equal(so ? 20000 : 21000, Banco.Valor(porAno[2], 1, "variacao_anual"));
+            Assert.Equal(so ? 440 : 640, Banco.Valor(porAno[3], 1, "area_colhida"), 6);
+            Assert.Equal(so ? 1100 : 1600, Banco.Valor(porAno[4], 1, "producao"));
+            Assert.Equal(so ? 550 : 800, Banco.Valor(porAno[5], 1, "valor_monetario"));
+            Assert.Equal(so ? 0.22 : 0.26, Banco.Valor(porAno[6], 1, "ivsgeral"), 9);
+            Assert.Equal(so ? 385000 : 442000, Banco.Valor(porAno[7], 1, "producaopecuaria"));
+            Assert.Equal(so ? 1200 : 1500, Banco.Valor(porAno[8], 1, "intensificacaopasto"));
+            Assert.Equal(so ? 1.1 : 442000.0 / 445000, Banco.Valor(porAno[8], 1, "taxalotacaoatual"), 9);
+            Assert.Equal(so ? 1100 : 1600, Banco.Valor(porAno[9], 1, "producaoagricultura"));
 
             DataTable relatorio = dao.selectEvolucaoManejoRelatorio(gc, regiao, escala);
             Assert.Equal(nomeRelatorio, relatorio.Rows[0]["nomelocal"]);
             Assert.Equal(escala != Util.EscalaLocal.Regiao, relatorio.Columns.Contains("geocodigo"));
-            Assert.Equal(so ? 120000 : 151000, Valor(relatorio, 1, "areadesmatadatotal"));
+            Assert.Equal(so ? 120000 : 151000, Banco.Valor(relatorio, 1, "areadesmatadatotal"));
 
             string[] estacao = { "Cuiabá (151" };
             Assert.Equal("Latossolo Vermelho", dao.selectTipoSolo(gc, regiao, escala, estacao[0]));
