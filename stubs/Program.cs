@@ -237,10 +237,10 @@ namespace SqlServerStandIn
                 parametros.Add(Parametro.Ler(r));
 
             var s = new Saida();
-            string faltando = parametros.Count > 2 ? parametros.FindAll(p => p.Padrao).ConvertAll(p => p.Nome).Find(n => true) : null;
+            Parametro faltando = parametros.Find(p => p.Padrao);
             if (faltando != null)
                 s.Erro(8178, string.Format("The parameterized query '({0})' expects the parameter '{1}', which was not supplied.",
-                    parametros[1].Valor, faltando));
+                    parametros[1].Valor, faltando.Nome));
             else
                 Executar(s, (string)parametros[0].Valor, parametros.GetRange(2, parametros.Count - 2), 0xFF);
             s.Byte(0x79); s.Int(0);                           // RETURNSTATUS
@@ -440,10 +440,9 @@ namespace SqlServerStandIn
 
         static Encoding PaginaDeCodigo(byte[] collation)
         {
+            // sort id 52 is SQL_Latin1_General_CP1 (the one this stand-in announces); otherwise the LCID's
             int lcid = collation[0] | (collation[1] << 8) | ((collation[2] & 0x0F) << 16);
-            int paginaDeCodigo = collation[4] == 52 || collation[4] == 0 && lcid == 0x0409
-                ? 1252 : CultureInfo.GetCultureInfo(lcid).TextInfo.ANSICodePage;
-            return Encoding.GetEncoding(paginaDeCodigo);
+            return Encoding.GetEncoding(collation[4] == 52 ? 1252 : CultureInfo.GetCultureInfo(lcid).TextInfo.ANSICodePage);
         }
     }
 
