@@ -252,8 +252,7 @@ namespace SqlServerStandIn
         {
             if (OrdemRepetida(sql))
             {
-                s.Erro(169, "A column has been specified more than once in the order by list. Columns in the order by list must be unique.");
-                s.Done(tokenDone, (ushort)(tokenDone == 0xFD ? 0x02 : 0x03), 0, 0);
+                s.Falha(tokenDone, 169, "A column has been specified more than once in the order by list. Columns in the order by list must be unique.");
                 return;
             }
             try
@@ -279,8 +278,7 @@ namespace SqlServerStandIn
             }
             catch (PostgresException e)
             {
-                s.Erro(50000, e.MessageText);
-                s.Done(tokenDone, (ushort)(tokenDone == 0xFD ? 0x02 : 0x03), 0, 0);
+                s.Falha(tokenDone, 50000, e.MessageText);
             }
         }
 
@@ -482,6 +480,14 @@ namespace SqlServerStandIn
         public void Done(byte token, ushort estado, ushort comando, long linhas)
         {
             Byte(token); UShort(estado); UShort(comando); Bytes(BitConverter.GetBytes(linhas));
+        }
+
+        /// <summary>An error and the DONE that ends the failed statement: DONE_ERROR, with DONE_MORE
+        /// inside a procedure.</summary>
+        public void Falha(byte tokenDone, int numero, string mensagem)
+        {
+            Erro(numero, mensagem);
+            Done(tokenDone, (ushort)(tokenDone == 0xFD ? 0x02 : 0x03), 0, 0);
         }
 
         public void Erro(int numero, string mensagem)
