@@ -70,7 +70,7 @@ namespace DAO
                         {
                             selectFiltro += " ,local.nome_municipio       ,local.nome_estado       ,local.geocodigo_municipio ";
                         }
-                        selectFiltro += "   ,cultura_agricola.nome         ,cultura_agricola.tipo         ,sum(producao_agricultura.producao) as producao                                                                 ,sum(producao_agricultura.producao - producaoAnterior.producao) as variacao_producao                        ,sum(producao_agricultura.valor_monetario) as valor_monetario                                                     ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as variacao_valor_monetario      ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                       ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as variacao_area_destinada_colheita         ,sum(producao_agricultura.area_colhida) as area_colhida                                                         ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as variacao_area_colhida            ,sum(producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) as area_perdida         ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as variacao_area_perdida      ";
+                        selectFiltro += "   ,cultura_agricola.nome         ,cultura_agricola.tipo         ,sum(producao_agricultura.producao) as producao                                                                 ,sum(producao_agricultura.producao - producaoAnterior.producao) as variacao_producao                        ,sum(producao_agricultura.valor_monetario) as valor_monetario                                                     ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as variacao_valor_monetario      ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                       ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as variacao_area_destinada_colheita         ,sum(producao_agricultura.area_colhida) as area_colhida                                                         ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as variacao_area_colhida            ,sum(producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) as area_perdida         ,sum((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as variacao_area_perdida      ";
                         if (!sumarizarPorLocal)
                         {
                             // The trailing comma is required because the common crop and year
@@ -87,7 +87,7 @@ namespace DAO
                         {
                             selectFiltro += " ,local.nome_microrregiao       ,local.nome_estado       ,local.geocodigo_microrregiao ";
                         }
-                        selectFiltro += "   ,cultura_agricola.nome                                                                             ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as total_variacao_area_perdida           ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as media_variacao_area_perdida        ";
+                        selectFiltro += "   ,cultura_agricola.nome                                                                             ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as total_variacao_area_perdida           ,avg((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as media_variacao_area_perdida        ";
                         if (!sumarizarPorLocal)
                         {
                             groupByFiltro = " local.nome_microrregiao           ,local.nome_estado       ,local.geocodigo_microrregiao,   ";
@@ -99,7 +99,7 @@ namespace DAO
                         {
                             selectFiltro += " ,local.nome_mesorregiao        ,local.nome_estado       ,local.geocodigo_mesorregiao  ";
                         }
-                        selectFiltro += "   ,cultura_agricola.nome                                                                             ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as total_variacao_area_perdida           ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as media_variacao_area_perdida        ";
+                        selectFiltro += "   ,cultura_agricola.nome                                                                             ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as total_variacao_area_perdida           ,avg((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as media_variacao_area_perdida        ";
                         if (!sumarizarPorLocal)
                         {
                             groupByFiltro = " local.nome_mesorregiao           ,local.nome_estado       ,local.geocodigo_mesorregiao,   ";
@@ -111,7 +111,7 @@ namespace DAO
                         {
                             selectFiltro += " ,local.nome_estado         ,local.geocodigo_estado   ";
                         }
-                        selectFiltro += "   ,cultura_agricola.nome     ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as total_variacao_area_perdida           ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as media_variacao_area_perdida        ";
+                        selectFiltro += "   ,cultura_agricola.nome     ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as total_variacao_area_perdida           ,avg((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as media_variacao_area_perdida        ";
 
                         if (!sumarizarPorLocal)
                         {
@@ -126,7 +126,7 @@ namespace DAO
                         {
                             selectFiltro += " ,local.nome_regiao    ";
                         }
-                        selectFiltro += "   ,cultura_agricola.nome     ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as total_variacao_area_perdida           ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_colhida) as media_variacao_area_perdida        ";
+                        selectFiltro += "   ,cultura_agricola.nome     ,cultura_agricola.tipo     ,sum(producao_agricultura.producao) as producao                                                    ,sum(producao_agricultura.producao - producaoAnterior.producao) as total_variacao_producao       ,avg(producao_agricultura.producao - producaoAnterior.producao) as media_variacao_producao       ,sum(producao_agricultura.valor_monetario) as valor_monetario                                        ,sum(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as total_variacao_valor_monetario     ,avg(producao_agricultura.valor_monetario - producaoAnterior.valor_monetario) as media_variacao_valor_monetario     ,sum(producao_agricultura.area_destinada_colheita) as area_destinada_colheita                                                          ,sum(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as total_variacao_area_destinada_colheita        ,avg(producao_agricultura.area_destinada_colheita - producaoAnterior.area_destinada_colheita) as media_variacao_area_destinada_colheita        ,sum(producao_agricultura.area_colhida) as area_colhida                                                            ,sum(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as total_variacao_area_colhida           ,avg(producao_agricultura.area_colhida - producaoAnterior.area_colhida) as media_variacao_area_colhida           ,sum((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as total_variacao_area_perdida           ,avg((producao_agricultura.area_destinada_colheita - producao_agricultura.area_colhida) - (producaoAnterior.area_destinada_colheita - producaoAnterior.area_colhida)) as media_variacao_area_perdida        ";
 
                         if (!sumarizarPorLocal)
                         {
@@ -220,13 +220,14 @@ namespace DAO
                 else if (arrTipoCultura != null && arrTipoCultura.Length > 0)
                     qntCulturas = arrTipoCultura.Length;
 
+                int tamanhoSemCultura = whereFiltro.Length;
                 for (int i = 0; i < qntCulturas; i++)
                 {
-                    // A null id falls to the type at its index below. Either way the "and (" opener
-                    // is written only at index 0, and the ")" closer only at the last index.
+                    // A null id falls to the type at its index below, if there is one. The "and ("
+                    // opener is written by the first condition, and the ")" closer after the loop.
                     if (arrIdCultura != null && arrIdCultura[i].HasValue)
                     {
-                        if (i > 0)
+                        if (whereFiltro.Length > tamanhoSemCultura)
                             whereFiltro += " or ";
                         else
                             whereFiltro += " and (";
@@ -234,43 +235,36 @@ namespace DAO
                         // The Guid is written in its default "D" format inside quotes, so SQL
                         // Server can compare it with the uniqueidentifier column.
                         whereFiltro += string.Format(" cultura_agricola.id = '{0}'", arrIdCultura[i].ToString());
-
-                        if (i == qntCulturas - 1)
-                            whereFiltro += " )";
                     }
 
                     // The enum is mapped to the text stored in cultura_agricola.tipo. Temporário
                     // matches the feminine 'Temporária', while Permanente matches unchanged.
-                    else if (arrTipoCultura != null)
+                    else if (arrTipoCultura != null && i < arrTipoCultura.Length)
                     {
                         switch (arrTipoCultura[i])
                         {
                             case Util.TipoCultura.Temporário:
-                                if (i > 0)
+                                if (whereFiltro.Length > tamanhoSemCultura)
                                     whereFiltro += " or ";
                                 else
                                     whereFiltro += " and (";
 
                                 whereFiltro += string.Format(" cultura_agricola.tipo = 'Temporária'", arrTipoCultura[i].ToString());
-
-                                if (i == qntCulturas - 1)
-                                    whereFiltro += " )";
                                 break;
 
                             case Util.TipoCultura.Permanente:
-                                if (i > 0)
+                                if (whereFiltro.Length > tamanhoSemCultura)
                                     whereFiltro += " or ";
                                 else
                                     whereFiltro += " and (";
 
                                 whereFiltro += string.Format(" cultura_agricola.tipo = 'Permanente'", arrTipoCultura[i].ToString());
-
-                                if (i == qntCulturas - 1)
-                                    whereFiltro += " )";
                                 break;
                         }
                     }
                 }
+                if (whereFiltro.Length > tamanhoSemCultura)
+                    whereFiltro += " )";
 
                 // The clause order is fixed: select, from dado_local, the joins, where, group by,
                 // order by. The joins must come before the where because the filters refer to
@@ -313,9 +307,9 @@ namespace DAO
                 if (retdt.Columns.Contains("variacao_area_perdida"))
                     retdt.Columns["variacao_area_perdida"].ColumnName = "Variação anual da área perdida\n(hectare)";
                 if (retdt.Columns.Contains("media_variacao_producao"))
-                    retdt.Columns["media_variacao_producao"].ColumnName = "Variação anual da produção\nMédia por município (hectare)";
+                    retdt.Columns["media_variacao_producao"].ColumnName = "Variação anual da produção\nMédia por município (tonelada)";
                 if (retdt.Columns.Contains("media_variacao_valor_monetario"))
-                    retdt.Columns["media_variacao_valor_monetario"].ColumnName = "Variação anual do valor monetário\nMédia por município (hectare)";
+                    retdt.Columns["media_variacao_valor_monetario"].ColumnName = "Variação anual do valor monetário\nMédia por município";
                 if (retdt.Columns.Contains("media_variacao_area_destinada_colheita"))
                     retdt.Columns["media_variacao_area_destinada_colheita"].ColumnName = "Variação anual da área plantada\nMédia por município (hectare)";
                 if (retdt.Columns.Contains("media_variacao_area_colhida"))

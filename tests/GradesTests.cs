@@ -52,6 +52,14 @@ namespace DAO.Tests
             Assert.Equal(new double[] { 1100, 1300 }, Banco.Numeros(soja, "Produção (tonelada)"));
             Assert.Equal(new double[] { 100, 200 }, Banco.Numeros(soja, "Variação anual da produção\n(tonelada)"));
             Assert.Equal(new double[] { 440, 520 }, Banco.Numeros(soja, "Área colhida\n(hectare)"));
+            // lost area is planted less harvested: 110 - 100 and 130 - 110
+            Assert.Equal(new double[] { 10, 20 }, Banco.Numeros(soja, "Variação anual da área perdida\n(hectare)"));
+
+            // a null id with no type at its index adds no crop condition
+            Assert.Equal(new object[] { "Soja" }, Banco.Coluna(dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Nacional, 2001, 2001,
+                new Guid?[] { null, Soja }, null, false), "Cultura"));
+            Assert.Equal(new object[] { "Soja" }, Banco.Coluna(dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Nacional, 2001, 2001,
+                new Guid?[] { Soja, null }, new[] { Util.TipoCultura.Temporaria }, false), "Cultura"));
 
             // by type, at state scale
             DataTable estado = dao.selectProducaoAgricultura(new[] { 51 }, null, Util.EscalaLocal.Estado, 2001, 2001,
@@ -59,7 +67,8 @@ namespace DAO.Tests
             Assert.Equal(new object[] { "Milho", "Soja" }, Banco.Coluna(estado, "Cultura"));
             Assert.Equal(new double[] { 650, 1600 }, Banco.Numeros(estado, "Produção (tonelada)"));
             Assert.Equal(new double[] { 50, 200 }, Banco.Numeros(estado, "Variação anual da produção\n(tonelada)"));
-            Assert.Equal(new double[] { 50, 100 }, Banco.Numeros(estado, "Variação anual da produção\nMédia por município (hectare)"));
+            Assert.Equal(new double[] { 50, 100 }, Banco.Numeros(estado, "Variação anual da produção\nMédia por município (tonelada)"));
+            Assert.Equal(new double[] { 5, 20 }, Banco.Numeros(estado, "Variação anual da área perdida\n(hectare)"));
 
             // no place, totalled over the municipalities
             DataTable total = dao.selectProducaoAgricultura(null, null, Util.EscalaLocal.Nacional, 2010, 2010,
