@@ -2326,8 +2326,8 @@ namespace DAO
         public DataTable selectPecuariaRelatorio(int? geocodigoLocal, string nomeLocal, Util.EscalaLocal escalaAgrupamento)
         {
             // Precondition: geocodigoLocal must have a value for every scale except Regiao. A
-            // group whose herd sum or area sum is zero makes the server raise a divide-by-zero
-            // error.
+            // group whose area sum is zero makes the server raise a divide-by-zero error; one whose
+            // herd sum is zero gets a null poupaterra.
             try
             {
                 //inicialização
@@ -2396,7 +2396,7 @@ namespace DAO
                                       " " + selectCampoEscala + 
                                       "   ,sum(intensificacao_pastagem.intensificacao) as intensificacaopasto" +
                                       "   ,(sum(producao_pecuaria.producao)/sum(local.area_municipio)) as taxalotacaoatual" +
-                                      "  ,((3.3 * sum(local.area_municipio))/(sum(producao_pecuaria.producao)/sum(local.area_municipio)))-sum(local.area_municipio) as poupaterra" +
+                                      "  ,((3.3 * sum(local.area_municipio))/nullif(sum(producao_pecuaria.producao)/sum(local.area_municipio), 0))-sum(local.area_municipio) as poupaterra" +
                                       "  ";
 
                 // The year comes last in both the grouping and the ordering.

@@ -61,7 +61,7 @@ namespace DAO
                             "   ,(sum(producao_pecuaria.producao)/sum(local.area_municipio)) as taxa_lotacao_atual " +
                             "   ,sum(intensificacao_pastagem.intensificacao) as intensificacao " +
                             "   ,(3.3-(sum(producao_pecuaria.producao)/sum(local.area_municipio))) as taxa_lotacao_aumento " +
-                            "   ,((3.3 * sum(local.area_municipio))/(sum(producao_pecuaria.producao)/sum(local.area_municipio)))-sum(local.area_municipio) as poupa_terra ";
+                            "   ,((3.3 * sum(local.area_municipio))/nullif(sum(producao_pecuaria.producao)/sum(local.area_municipio), 0))-sum(local.area_municipio) as poupa_terra ";
 
                         if (!sumarizarPorLocal)
                         {
@@ -85,7 +85,7 @@ namespace DAO
                             "   ,(sum(producao_pecuaria.producao)/sum(local.area_municipio)) as taxa_lotacao_atual " +
                             "   ,sum(intensificacao_pastagem.intensificacao) as intensificacao " +
                             "   ,(3.3-(sum(producao_pecuaria.producao)/sum(local.area_municipio))) as taxa_lotacao_aumento " +
-                            "   ,((3.3 * sum(local.area_municipio))/(sum(producao_pecuaria.producao)/sum(local.area_municipio)))-sum(local.area_municipio) as poupa_terra ";
+                            "   ,((3.3 * sum(local.area_municipio))/nullif(sum(producao_pecuaria.producao)/sum(local.area_municipio), 0))-sum(local.area_municipio) as poupa_terra ";
 
                         if (!sumarizarPorLocal)
                         {
@@ -108,7 +108,7 @@ namespace DAO
                             "   ,(sum(producao_pecuaria.producao)/sum(local.area_municipio)) as taxa_lotacao_atual " +
                             "   ,sum(intensificacao_pastagem.intensificacao) as intensificacao " +
                             "   ,(3.3-(sum(producao_pecuaria.producao)/sum(local.area_municipio))) as taxa_lotacao_aumento " +
-                            "   ,((3.3 * sum(local.area_municipio))/(sum(producao_pecuaria.producao)/sum(local.area_municipio)))-sum(local.area_municipio) as poupa_terra ";
+                            "   ,((3.3 * sum(local.area_municipio))/nullif(sum(producao_pecuaria.producao)/sum(local.area_municipio), 0))-sum(local.area_municipio) as poupa_terra ";
 
                         if (!sumarizarPorLocal)
                         {
@@ -131,7 +131,7 @@ namespace DAO
                             "   ,(sum(producao_pecuaria.producao)/sum(local.area_municipio)) as taxa_lotacao_atual " +
                             "   ,sum(intensificacao_pastagem.intensificacao) as intensificacao " +
                             "   ,(3.3-(sum(producao_pecuaria.producao)/sum(local.area_municipio))) as taxa_lotacao_aumento " +
-                            "   ,((3.3 * sum(local.area_municipio))/(sum(producao_pecuaria.producao)/sum(local.area_municipio)))-sum(local.area_municipio) as poupa_terra ";
+                            "   ,((3.3 * sum(local.area_municipio))/nullif(sum(producao_pecuaria.producao)/sum(local.area_municipio), 0))-sum(local.area_municipio) as poupa_terra ";
 
                         if (!sumarizarPorLocal)
                         {
@@ -157,7 +157,7 @@ namespace DAO
                             "   ,(sum(producao_pecuaria.producao)/sum(local.area_municipio)) as taxa_lotacao_atual " +
                             "   ,sum(intensificacao_pastagem.intensificacao) as intensificacao " +
                             "   ,(3.3-(sum(producao_pecuaria.producao)/sum(local.area_municipio))) as taxa_lotacao_aumento " +
-                            "   ,((3.3 * sum(local.area_municipio))/(sum(producao_pecuaria.producao)/sum(local.area_municipio)))-sum(local.area_municipio) as poupa_terra ";
+                            "   ,((3.3 * sum(local.area_municipio))/nullif(sum(producao_pecuaria.producao)/sum(local.area_municipio), 0))-sum(local.area_municipio) as poupa_terra ";
 
                         if (!sumarizarPorLocal)
                         {

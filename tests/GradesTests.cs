@@ -128,6 +128,24 @@ namespace DAO.Tests
             Assert.Equal((0.30 + 0.40 + 0.45) / 3, Banco.Valor(total, 0, "IVS - Geral"), 9);
         }
 
+        [Fact]
+        public void J13_J31_poupa_terra_de_um_lugar_sem_rebanho_fica_vazio()
+        {
+            Banco.Executar(persistencia, "update producao_pecuaria set producao = 0 where id = '30000003-0000-0000-0000-000000002001'");
+            try
+            {
+                DataTable grade = new ProducaoPecuariaDAO(ref persistencia).selectProducaoPecuaria(new[] { 1501402 }, null, Util.EscalaLocal.municipio, 2001, 2001, false);
+                Assert.Equal(DBNull.Value, grade.Rows[0]["Poupa Terra (3.3 U.A/hectare)\n(hectare)"]);
+                Assert.Equal(0, Banco.Valor(grade, 0, "Taxa de lotação\n(U.A/hectare)"));
+                DataTable relatorio = new GraficosDAO(ref persistencia).selectPecuariaRelatorio(1501402, null, Util.EscalaLocal.Municipio);
+                Assert.Equal(DBNull.Value, relatorio.Rows[1]["poupaterra"]);
+            }
+            finally
+            {
+                Banco.Executar(persistencia, "update producao_pecuaria set producao = 10500 where id = '30000003-0000-0000-0000-000000002001'");
+            }
+        }
+
         /// <summary>Cuiabá alone at municipality scale; Cuiabá and Várzea Grande together above it.</summary>
         [Theory]
         [InlineData(Util.EscalaLocal.Municipio, 5103403, null, "Município", "Cuiabá")]
