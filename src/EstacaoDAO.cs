@@ -75,11 +75,11 @@ namespace DAO
                     
                     //Filtro de geocodigo de local selecionados para a query
                     int geocodigo_local_count = 0;
-                    if (arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                    if (escalaAgrupamento != Util.EscalaLocal.status_nomeamento && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                     {
                         geocodigo_local_count = arrGeocodigoLocal.Length;
                     }
-                    else if (arrNomeLocal != null && arrNomeLocal.Length > 0)
+                    else if (escalaAgrupamento == Util.EscalaLocal.status_nomeamento && arrNomeLocal != null && arrNomeLocal.Length > 0)
                     {
                         geocodigo_local_count = arrNomeLocal.Length;
                     }
@@ -430,6 +430,8 @@ namespace DAO
                         if (filtroSql != " where ") filtroSql += " and ";
                         filtroSql += " tempo.indice_mes between @tempoInicio and @tempoFim ";
                     }
+
+                    if (filtroSql == " where ") filtroSql = string.Empty;
 
                     this.sqlcommand.CommandText += string.Format(
                     @" select {0} from estacao {1} {2} {3} {4} order by estacao.nome asc, estacao.altitude asc, estacao.id",

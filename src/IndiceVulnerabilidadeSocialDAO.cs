@@ -115,13 +115,13 @@ namespace DAO
 
                 int tamanhoArrayLocal = 0;
 
-                // Geocodes take precedence: if any are given, the filter size comes from them and
-                // the name array is not used for its length.
-                if (arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                // The filter size comes from the array the scale reads: names at region scale,
+                // geocodes at the others.
+                if (escalaAgrupamento != Utilitarios.Util.EscalaLocal.REGIAO && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                 {
                     tamanhoArrayLocal = arrGeocodigoLocal.Length;
                 }
-                else if (arrNomeLocal != null && arrNomeLocal.Length > 0)
+                else if (escalaAgrupamento == Utilitarios.Util.EscalaLocal.REGIAO && arrNomeLocal != null && arrNomeLocal.Length > 0)
                 {
                     tamanhoArrayLocal = arrNomeLocal.Length;
                 }
@@ -139,8 +139,7 @@ namespace DAO
                         where += " and (";
 
                     // Every scale except region reads arrGeocodigoLocal[i], and region reads
-                    // arrNomeLocal[i]. The array used by the chosen scale must therefore be at
-                    // least as long as tamanhoArrayLocal.
+                    // arrNomeLocal[i].
                     switch (escalaAgrupamento)
                     {
                         case Utilitarios.Util.EscalaLocal.MUNICIPIO:

@@ -209,16 +209,15 @@ namespace DAO
                                                  "left outer join manejo manejoAnterior on manejoAnterior.id = dadoAnterior.id ";
 
 
-                // Geocodes take precedence: the name array sets the count only when no geocodes
-                // are given. Regiao is the only scale that filters by name and reads arrNomeLocal
-                // at each index. The other scales read arrGeocodigoLocal, so the array read must
-                // have at least tamanhoArray entries.
+                // The count comes from the array the scale reads. Regiao is the only scale that
+                // filters by name and reads arrNomeLocal at each index. The other scales read
+                // arrGeocodigoLocal.
                 Int32 tamanhoArray = 0;
-                if ((arrGeocodigoLocal != null) && (arrGeocodigoLocal.Length > 0))
+                if ((escalaAgrupamento != Util.EscalaLocal.Regiao) && (arrGeocodigoLocal != null) && (arrGeocodigoLocal.Length > 0))
                 {
                     tamanhoArray = arrGeocodigoLocal.Length;
                 }
-                else if ((arrNomeLocal != null) && (arrNomeLocal.Length > 0))
+                else if ((escalaAgrupamento == Util.EscalaLocal.Regiao) && (arrNomeLocal != null) && (arrNomeLocal.Length > 0))
                 {
                     tamanhoArray = arrNomeLocal.Length;
                 }

@@ -32,9 +32,9 @@ namespace DAO
         /// Returns one row per crop, crop type and year, plus the location columns of the chosen
         /// scale. Each row holds totals and year-over-year differences. When sumarizarPorLocal is
         /// true, the location columns are left out of both select and group by, so all matching
-        /// places fold into one row per crop and year. Geocodes take precedence over names as the
-        /// location filter, and culture ids take precedence over culture types as the count for the
-        /// crop filter.
+        /// places fold into one row per crop and year. Names filter the Regional scale and
+        /// geocodes the others, and culture ids take precedence over culture types as the count for
+        /// the crop filter.
         /// </summary>
         public DataTable selectProducaoAgricultura(int[] arrGeocodigoLocal, string[] arrNomeLocal, Util.EscalaLocal escalaAgrupamento, int periodoInicio
                                                 , int periodoFim, Guid?[] arrIdCultura, Util.TipoCultura[] arrTipoCultura, bool sumarizarPorLocal)
@@ -154,13 +154,13 @@ namespace DAO
 
                 /**************************FILTRO POR LOCALIZAÇÃO***********************************************/
                 int qntNomeGeoCod = 0;
-                // Only the length of one array is used. If geocodes are given they set the count
-                // and names are ignored for counting, even though Regional reads names.
-                if (arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                // The count comes from the array the scale reads below: names at Regional,
+                // geocodes at the other scales.
+                if (escalaAgrupamento != Util.EscalaLocal.Regional && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                 {
                     qntNomeGeoCod = arrGeocodigoLocal.Length;
                 }
-                else if (arrNomeLocal != null && arrNomeLocal.Length > 0)
+                else if (escalaAgrupamento == Util.EscalaLocal.Regional && arrNomeLocal != null && arrNomeLocal.Length > 0)
                 {
                     qntNomeGeoCod = arrNomeLocal.Length;
                 }

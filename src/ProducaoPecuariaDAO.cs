@@ -196,15 +196,14 @@ namespace DAO
                     "    left outer join producao_pecuaria ProducaoAnterior on ProducaoAnterior.id = dadoAnterior.id " +
                     "     ";
 
-                // The geocode array takes precedence when both arrays are filled. At the region
-                // scale, the loop then indexes arrNomeLocal with the geocode count, so the two
-                // arrays have to line up.
+                // The count comes from the array the scale reads: arrNomeLocal at the region
+                // scale, arrGeocodigoLocal at the others.
                 int comprimentoArrayLocal = 0;
-                if (arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                if (escalaAgrupamento != Utilitarios.Util.EscalaLocal.regiao && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                 {
                     comprimentoArrayLocal = arrGeocodigoLocal.Length;
                 }
-                else if (arrNomeLocal != null && arrNomeLocal.Length > 0)
+                else if (escalaAgrupamento == Utilitarios.Util.EscalaLocal.regiao && arrNomeLocal != null && arrNomeLocal.Length > 0)
                 {
                     comprimentoArrayLocal = arrNomeLocal.Length;
                 }

@@ -70,6 +70,15 @@ namespace DAO.Tests
         }
 
         [Fact]
+        public void J9_sem_lugar_e_sem_filtro_de_clima_vem_todas_as_estacoes()
+        {
+            Assert.Equal(new object[] { "Belém", "Cuiabá" }, Nomes(Estacoes(null, null, Util.EscalaLocal.estado, 1, 12, -1, 0, null)));
+            // a geocode scale reads the geocodes alone: names without geocodes filter no place
+            Assert.Equal(new object[] { "Belém", "Cuiabá" }, Nomes(Estacoes(null, new[] { "Pará" }, Util.EscalaLocal.estado, 1, 12, -1, 0, null)));
+            Assert.Equal(new object[] { "Belém" }, Nomes(Estacoes(new[] { 51, 15 }, new[] { "Norte" }, Util.EscalaLocal.status_nomeamento, 1, 12, -1, 0, null)));
+        }
+
+        [Fact]
         public void J10_clima_mensal_de_uma_estacao()
         {
             DataTable clima = new ClimaDAO(ref persistencia).selectClima(new Guid("60000000-0000-0000-0000-000000000001"));

@@ -146,6 +146,24 @@ namespace DAO.Tests
             }
         }
 
+        /// <summary>Each grid reads the place array of its scale: names at region scale, geocodes at the others.</summary>
+        [Fact]
+        public void O_filtro_de_lugar_le_o_arranjo_da_escala()
+        {
+            Func<int[], string[], Util.EscalaLocal, DataTable>[] grades =
+            {
+                (g, n, e) => new ManejoDAO(ref persistencia).selectManejoGrid(g, n, e, 2010, 2010, false),
+                (g, n, e) => new ProducaoPecuariaDAO(ref persistencia).selectProducaoPecuaria(g, n, e, 2010, 2010, false),
+                (g, n, e) => new ProducaoAgriculturaDAO(ref persistencia).selectProducaoAgricultura(g, n, e, 2010, 2010, new Guid?[0], new Util.TipoCultura[0], false),
+                (g, n, e) => new IndiceVulnerabilidadeSocialDAO(ref persistencia).selectIndiceVulnerabilidadeSocial(g, n, e, 2010, 2010, false)
+            };
+            foreach (var grade in grades)
+            {
+                Assert.Equal(new object[] { "Norte" }, Banco.Coluna(grade(new[] { 51, 15 }, new[] { "Norte" }, Util.EscalaLocal.Regiao), "Região").Distinct());
+                Assert.Equal(new object[] { "Mato Grosso", "Pará" }, Banco.Coluna(grade(null, new[] { "Pará" }, Util.EscalaLocal.Estado), "Estado").Distinct());
+            }
+        }
+
         /// <summary>Cuiabá alone at municipality scale; Cuiabá and Várzea Grande together above it.</summary>
         [Theory]
         [InlineData(Util.EscalaLocal.Municipio, 5103403, null, "Município", "Cuiabá")]
