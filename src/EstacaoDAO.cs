@@ -540,7 +540,7 @@ namespace DAO
                     {
                         if (arrIdEstacao[i] != null)
                         {
-                            if (i > 0) filtroSql += " or ";
+                            if (filtroSql != string.Empty) filtroSql += " or ";
                             else filtroSql += "  (   ";
                             filtroSql += string.Format(
                                 @"   estacao.id = @idEstacao{0} ",

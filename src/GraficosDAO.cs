@@ -2834,7 +2834,7 @@ namespace DAO
                     // @idestacao may have gaps.
                     if (arrIdEstacao[i].HasValue)
                     {
-                        if (i > 0)
+                        if (filtroGeocodigoLocal != string.Empty)
                         {
                             filtroGeocodigoLocal += " or ";
                         }
@@ -2851,12 +2851,15 @@ namespace DAO
                         sqlcommand.Parameters.Add(String.Format("@idestacao{0}", i.ToString()), SqlDbType.UniqueIdentifier).Value = arrIdEstacao[i];
                     }
                 }
-                // The closing parenthesis is added whenever the array exists. The opening one is
-                // written only by a non-null entry at position 0, so at least that entry must be
-                // set.
-                if (arrIdEstacao != null)//o parente de fechamento do filtro é opcional, mas se tiver filtros para fecha-lo
+                // The first non-null entry opens the parenthesis, and it is closed only if some
+                // entry was set. With no station set, the where goes too and every station comes.
+                if (filtroGeocodigoLocal != string.Empty)//o parente de fechamento do filtro é opcional, mas se tiver filtros para fecha-lo
                 {
                     filtroGeocodigoLocal += " ) ";
+                }
+                else
+                {
+                    selectParcial = string.Empty;
                 }
 
 

@@ -170,6 +170,9 @@ namespace DAO.Tests
             Assert.Equal(-78, Banco.Valor(clima, 18, "def"));
 
             Assert.Equal(12, Dao().selectClimaRelatorio(new Guid?[] { EstacaoCuiaba }).Rows.Count);
+            // a null first entry is skipped, and no station chosen leaves the stations unfiltered
+            Assert.Equal(new object[] { "Belém" }, Banco.Coluna(Dao().selectClimaRelatorio(new Guid?[] { null, EstacaoBelem }), "nomeestacao").Distinct());
+            Assert.Equal(24, Dao().selectClimaRelatorio(new Guid?[0]).Rows.Count);
         }
 
         /// <summary>Cuiabá alone at municipality scale; Cuiabá and Várzea Grande together above it.</summary>

@@ -121,6 +121,7 @@ namespace DAO.Tests
             Assert.Equal(new object[] { "Belém" }, Banco.Coluna(dao.selectEstacao(new Guid?[0], 0, "Norte", Util.EscalaLocal.status_nomeamento), "nome"));
             Assert.Equal(new object[] { "Cuiabá" }, Banco.Coluna(dao.selectEstacao(new Guid?[] { cuiaba }, 51, null, Util.EscalaLocal.estado), "nome"));
             Assert.Empty(dao.selectEstacao(new Guid?[] { cuiaba }, 15, null, Util.EscalaLocal.estado).Rows);
+            Assert.Equal(new object[] { "Cuiabá" }, Banco.Coluna(dao.selectEstacao(new Guid?[] { null, cuiaba }, 51, null, Util.EscalaLocal.estado), "nome"));
         }
     }
 }
