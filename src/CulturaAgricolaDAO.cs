@@ -160,31 +160,31 @@ namespace DAO
 
                     switch (escalaAgrupamento)
                     {
-                        case Util.EscalaLocal.municipio:
+                        case Util.EscalaLocal.Municipio:
                             filtroSql +=
                             @"   geocodigo_municipio = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.microrregiao:
+                        case Util.EscalaLocal.Microrregiao:
                             filtroSql +=
                             @"   geocodigo_microrregiao = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.mesorregiao:
+                        case Util.EscalaLocal.Mesorregiao:
                             filtroSql +=
                             @"   geocodigo_mesorregiao = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.estado:
+                        case Util.EscalaLocal.Estado:
                             filtroSql +=
                             @"   geocodigo_estado = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.status_nomeamento:
+                        case Util.EscalaLocal.Regiao:
                             filtroSql +=
                             @"   nome_regiao = @nomelocal ";
 

@@ -75,11 +75,11 @@ namespace DAO
                     
                     //Filtro de geocodigo de local selecionados para a query
                     int geocodigo_local_count = 0;
-                    if (escalaAgrupamento != Util.EscalaLocal.status_nomeamento && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                    if (escalaAgrupamento != Util.EscalaLocal.Regiao && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                     {
                         geocodigo_local_count = arrGeocodigoLocal.Length;
                     }
-                    else if (escalaAgrupamento == Util.EscalaLocal.status_nomeamento && arrNomeLocal != null && arrNomeLocal.Length > 0)
+                    else if (escalaAgrupamento == Util.EscalaLocal.Regiao && arrNomeLocal != null && arrNomeLocal.Length > 0)
                     {
                         geocodigo_local_count = arrNomeLocal.Length;
                     }
@@ -89,7 +89,7 @@ namespace DAO
 
                         switch (escalaAgrupamento)
                         {
-                            case Util.EscalaLocal.status_nomeamento:
+                            case Util.EscalaLocal.Regiao:
                                 filtroSql += string.Format(
                                 @" nome_regiao = @nomeLocal{0} ",
                                 new object[] {
@@ -97,28 +97,28 @@ namespace DAO
                                 });
                                 this.sqlcommand.Parameters.Add(string.Format("@nomeLocal{0}", i.ToString()), SqlDbType.VarChar).Value = arrNomeLocal[i] ?? string.Empty;
                                 break;
-                            case Util.EscalaLocal.estado:
+                            case Util.EscalaLocal.Estado:
                                 filtroSql += string.Format(
                                 @" geocodigo_estado = {0} ",
                                 new object[] {
                                     arrGeocodigoLocal[i]
                                 });
                                 break;
-                            case Util.EscalaLocal.mesorregiao:
+                            case Util.EscalaLocal.Mesorregiao:
                                 filtroSql += string.Format(
                                 @" geocodigo_mesorregiao = {0} ",
                                 new object[] {
                                     arrGeocodigoLocal[i]
                                 });
                                 break;
-                            case Util.EscalaLocal.microrregiao:
+                            case Util.EscalaLocal.Microrregiao:
                                 filtroSql += string.Format(
                                 @" geocodigo_microrregiao = {0} ",
                                 new object[] {
                                     arrGeocodigoLocal[i]
                                 });
                                 break;
-                            case Util.EscalaLocal.municipio:
+                            case Util.EscalaLocal.Municipio:
                                 filtroSql += string.Format(
                                 @" geocodigo_municipio = {0} ",
                                 new object[] {
@@ -158,14 +158,14 @@ namespace DAO
                         {
                             switch (amostragemClimaAlt)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" balanco_hidrico.alt {0} ",
                                         new object[] { filtroClimaAlt });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
                             
@@ -174,7 +174,7 @@ namespace DAO
                                     @" avg(cast(balanco_hidrico.alt as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaAlt });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -192,14 +192,14 @@ namespace DAO
                         {
                             switch (amostragemClimaArm)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" balanco_hidrico.arm {0} ",
                                         new object[] { filtroClimaArm });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -208,7 +208,7 @@ namespace DAO
                                     @" avg(cast(balanco_hidrico.arm as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaArm });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -226,14 +226,14 @@ namespace DAO
                         {
                             switch (amostragemClimaEtr)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" balanco_hidrico.etr {0} ",
                                         new object[] { filtroClimaEtr });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -242,7 +242,7 @@ namespace DAO
                                     @" avg(cast(balanco_hidrico.etr as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaEtr });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -260,14 +260,14 @@ namespace DAO
                         {
                             switch (amostragemClimaDef)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" balanco_hidrico.def {0} ",
                                         new object[] { filtroClimaDef });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -276,7 +276,7 @@ namespace DAO
                                     @" avg(cast(balanco_hidrico.def as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaDef });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -294,14 +294,14 @@ namespace DAO
                         {
                             switch (amostragemClimaExc)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" balanco_hidrico.exc {0} ",
                                         new object[] { filtroClimaExc });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -310,7 +310,7 @@ namespace DAO
                                     @" avg(cast(balanco_hidrico.exc as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaExc });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -328,14 +328,14 @@ namespace DAO
                         {
                             switch (amostragemClimaTemp)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" temperatura.temp {0} ",
                                         new object[] { filtroClimaTemp });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -344,7 +344,7 @@ namespace DAO
                                     @" avg(cast(temperatura.temp as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaTemp });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -362,14 +362,14 @@ namespace DAO
                         {
                             switch (amostragemClimaPrec)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" precipitacao.prec {0} ",
                                         new object[] { filtroClimaPrec });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -378,7 +378,7 @@ namespace DAO
                                     @" avg(cast(precipitacao.prec as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaPrec });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -396,14 +396,14 @@ namespace DAO
                         {
                             switch (amostragemClimaEtp)
                             {
-                                case Util.Amostragem.discreta:
+                                case Util.Amostragem.Nenhum:
                                     if (filtroSql != " where ") filtroSql += " and ";
                                     filtroSql +=
                                     string.Format(
                                     @" evapotranspiracao_potencial.etp {0} ",
                                         new object[] { filtroClimaEtp });
                                     break;
-                                case Util.Amostragem.media:
+                                case Util.Amostragem.Media:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -412,7 +412,7 @@ namespace DAO
                                     @" avg(cast(evapotranspiracao_potencial.etp as numeric(38,2))) {0} ",
                                         new object[] { filtroClimaEtp });
                                     break;
-                                case Util.Amostragem.total:
+                                case Util.Amostragem.Soma:
                                     if (groupBySql == string.Empty) groupBySql = " group by " + camposSql;
                                     if (havingSql != string.Empty) havingSql += " and "; else havingSql = " having ";
 
@@ -554,31 +554,31 @@ namespace DAO
 
                     switch (escalaAgrupamento)
                     {
-                        case Util.EscalaLocal.municipio:
+                        case Util.EscalaLocal.Municipio:
                             filtroSql +=
                             @"   geocodigo_municipio = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.microrregiao:
+                        case Util.EscalaLocal.Microrregiao:
                             filtroSql +=
                             @"   geocodigo_microrregiao = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.mesorregiao:
+                        case Util.EscalaLocal.Mesorregiao:
                             filtroSql +=
                             @"   geocodigo_mesorregiao = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.estado:
+                        case Util.EscalaLocal.Estado:
                             filtroSql +=
                             @"   geocodigo_estado = @gclocal ";
 
                             this.sqlcommand.Parameters.Add("@gclocal", SqlDbType.Int).Value = geocodigoLocal;
                             break;
-                        case Util.EscalaLocal.status_nomeamento:
+                        case Util.EscalaLocal.Regiao:
                             filtroSql +=
                             @"   nome_regiao = @nomelocal ";
 

@@ -2676,15 +2676,15 @@ namespace DAO
                                 filtroGeocodigoLocal += "  (   ";
                             }
 
-                            // Only Temporarias and Permanentes add a condition here. Any other
+                            // Only Temporaria and Permanente add a condition here. Any other
                             // type leaves the "or" or "(" already written with nothing after it.
                             switch (arrTipoCultura[n])
                             {
-                                case Util.TipoCultura.Temporarias:
+                                case Util.TipoCultura.Temporaria:
                                     filtroGeocodigoLocal +=
                                         "   cultura_agricola.tipo = 'Temporária' ";
                                     break;
-                                case Util.TipoCultura.Permanentes:
+                                case Util.TipoCultura.Permanente:
                                     filtroGeocodigoLocal +=
                                         "   cultura_agricola.tipo = 'Permanente' ";
                                     break;

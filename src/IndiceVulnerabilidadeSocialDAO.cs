@@ -44,7 +44,7 @@ namespace DAO
 
                 switch (escalaAgrupamento)
                 {
-                    case Utilitarios.Util.EscalaLocal.MUNICIPIO:
+                    case Utilitarios.Util.EscalaLocal.Municipio:
                         select = @"   tempoAtual.ano  ";
                         if (!sumarizarPorLocal) select += @" ,local.nome_municipio      ,local.nome_estado         ,local.geocodigo_municipio ";
                         select += @"   ,avg(indice_vulnerabilidade_social.geral) as geral
@@ -55,7 +55,7 @@ namespace DAO
                        // select above, or SQL Server rejects the query.
                        if (!sumarizarPorLocal) group_by = @" local.nome_municipio           ,local.nome_estado            ,local.geocodigo_municipio,   ";
                         break;
-                    case Utilitarios.Util.EscalaLocal.MICRORREGIAO:
+                    case Utilitarios.Util.EscalaLocal.Microrregiao:
                         select = @"   tempoAtual.ano  ";
                         if (!sumarizarPorLocal) select += @" ,local.nome_microrregiao       ,local.nome_estado        ,local.geocodigo_microrregiao ";
                         select += @"   ,avg(indice_vulnerabilidade_social.geral) as geral
@@ -64,7 +64,7 @@ namespace DAO
                                      ,avg(indice_vulnerabilidade_social.infraestrutura_urbana) as infraestrutura_urbana  ";
                        if (!sumarizarPorLocal) group_by = @" local.nome_microrregiao    ,local.nome_estado         ,local.geocodigo_microrregiao,   ";
                         break;
-                    case Utilitarios.Util.EscalaLocal.MESORREGIAO:
+                    case Utilitarios.Util.EscalaLocal.Mesorregiao:
                         select = @"   tempoAtual.ano  ";
                         if (!sumarizarPorLocal) select += @" ,local.nome_mesorregiao    ,local.nome_estado         ,local.geocodigo_mesorregiao  ";
                         select += @"   ,avg(indice_vulnerabilidade_social.geral) as geral
@@ -74,7 +74,7 @@ namespace DAO
                         if (!sumarizarPorLocal) group_by = @" local.nome_mesorregiao     ,local.nome_estado         ,local.geocodigo_mesorregiao,   ";
 
                         break;
-                    case Utilitarios.Util.EscalaLocal.ESTADO:
+                    case Utilitarios.Util.EscalaLocal.Estado:
                         select = @"   tempoAtual.ano  ";
                         if (!sumarizarPorLocal) select += @" ,local.nome_estado         ,local.geocodigo_estado   ";
                         select += @"   ,avg(indice_vulnerabilidade_social.geral) as geral
@@ -83,7 +83,7 @@ namespace DAO
                                      ,avg(indice_vulnerabilidade_social.infraestrutura_urbana) as infraestrutura_urbana  ";
                         if (!sumarizarPorLocal) group_by = @" local.nome_estado         ,local.geocodigo_estado,  ";
                         break;
-                    case Utilitarios.Util.EscalaLocal.REGIAO:
+                    case Utilitarios.Util.EscalaLocal.Regiao:
                         select = @"   tempoAtual.ano  ";
                         // At region scale only the name is selected and grouped, and the filter
                         // below matches on nome_regiao rather than a geocode.
@@ -117,11 +117,11 @@ namespace DAO
 
                 // The filter size comes from the array the scale reads: names at region scale,
                 // geocodes at the others.
-                if (escalaAgrupamento != Utilitarios.Util.EscalaLocal.REGIAO && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                if (escalaAgrupamento != Utilitarios.Util.EscalaLocal.Regiao && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                 {
                     tamanhoArrayLocal = arrGeocodigoLocal.Length;
                 }
-                else if (escalaAgrupamento == Utilitarios.Util.EscalaLocal.REGIAO && arrNomeLocal != null && arrNomeLocal.Length > 0)
+                else if (escalaAgrupamento == Utilitarios.Util.EscalaLocal.Regiao && arrNomeLocal != null && arrNomeLocal.Length > 0)
                 {
                     tamanhoArrayLocal = arrNomeLocal.Length;
                 }
@@ -142,19 +142,19 @@ namespace DAO
                     // arrNomeLocal[i].
                     switch (escalaAgrupamento)
                     {
-                        case Utilitarios.Util.EscalaLocal.MUNICIPIO:
+                        case Utilitarios.Util.EscalaLocal.Municipio:
                             where += string.Format(" local.geocodigo_municipio = {0} ", arrGeocodigoLocal[i]);
                             break;
-                        case Utilitarios.Util.EscalaLocal.MICRORREGIAO:
+                        case Utilitarios.Util.EscalaLocal.Microrregiao:
                             where += string.Format(" local.geocodigo_microrregiao = {0} ", arrGeocodigoLocal[i]);
                             break;
-                        case Utilitarios.Util.EscalaLocal.MESORREGIAO:
+                        case Utilitarios.Util.EscalaLocal.Mesorregiao:
                             where += string.Format(" local.geocodigo_mesorregiao = {0} ", arrGeocodigoLocal[i]);
                             break;
-                        case Utilitarios.Util.EscalaLocal.ESTADO:
+                        case Utilitarios.Util.EscalaLocal.Estado:
                             where += string.Format(" local.geocodigo_estado = {0} ", arrGeocodigoLocal[i]);
                             break;
-                        case Utilitarios.Util.EscalaLocal.REGIAO:
+                        case Utilitarios.Util.EscalaLocal.Regiao:
                             where += string.Format(" local.nome_regiao = @nomeRegiao{0} ", i);
                             // A null name becomes an empty string, so the parameter always carries
                             // a value.

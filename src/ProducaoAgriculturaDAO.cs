@@ -32,7 +32,7 @@ namespace DAO
         /// Returns one row per crop, crop type and year, plus the location columns of the chosen
         /// scale. Each row holds totals and year-over-year differences. When sumarizarPorLocal is
         /// true, the location columns are left out of both select and group by, so all matching
-        /// places fold into one row per crop and year. Names filter the Regional scale and
+        /// places fold into one row per crop and year. Names filter the Regiao scale and
         /// geocodes the others, and culture ids take precedence over culture types as the count for
         /// the crop filter.
         /// </summary>
@@ -58,10 +58,9 @@ namespace DAO
 
                 switch (escalaAgrupamento)
                 {
-                    // At the Nacional scale rows are grouped per municipality. Only sums are
-                    // produced here, no averages, so the plain variacao_* aliases are used instead
-                    // of total_/media_.
-                    case Util.EscalaLocal.Nacional:
+                    // At the Municipio scale only sums are produced, no averages, so the plain
+                    // variacao_* aliases are used instead of total_/media_.
+                    case Util.EscalaLocal.Municipio:
                         selectFiltro = "   tempoAtual.ano  ";
                         // Location columns are added only when not summarizing. The group by below
                         // must list exactly the same columns, or SQL Server rejects the
@@ -81,7 +80,7 @@ namespace DAO
                     // Sub-state scales report both the sum and the average of the yearly
                     // differences. Each average is taken over the joined municipality rows in the
                     // group.
-                    case Util.EscalaLocal.Microrregião:
+                    case Util.EscalaLocal.Microrregiao:
                         selectFiltro = "   tempoAtual.ano  ";
                         if (!sumarizarPorLocal)
                         {
@@ -93,7 +92,7 @@ namespace DAO
                             groupByFiltro = " local.nome_microrregiao           ,local.nome_estado       ,local.geocodigo_microrregiao,   ";
                         }
                         break;
-                    case Util.EscalaLocal.Mesorregião:
+                    case Util.EscalaLocal.Mesorregiao:
                         selectFiltro = "   tempoAtual.ano  ";
                         if (!sumarizarPorLocal)
                         {
@@ -118,9 +117,9 @@ namespace DAO
                             groupByFiltro = " local.nome_estado           ,local.geocodigo_estado,   ";
                         }
                         break;
-                    // Regional is the only scale identified by name instead of geocode. The
+                    // Regiao is the only scale identified by name instead of geocode. The
                     // location filter below follows the same split.
-                    case Util.EscalaLocal.Regional:
+                    case Util.EscalaLocal.Regiao:
                         selectFiltro = "   tempoAtual.ano  ";
                         if (!sumarizarPorLocal)
                         {
@@ -154,13 +153,13 @@ namespace DAO
 
                 /**************************FILTRO POR LOCALIZAÇÃO***********************************************/
                 int qntNomeGeoCod = 0;
-                // The count comes from the array the scale reads below: names at Regional,
+                // The count comes from the array the scale reads below: names at Regiao,
                 // geocodes at the other scales.
-                if (escalaAgrupamento != Util.EscalaLocal.Regional && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                if (escalaAgrupamento != Util.EscalaLocal.Regiao && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                 {
                     qntNomeGeoCod = arrGeocodigoLocal.Length;
                 }
-                else if (escalaAgrupamento == Util.EscalaLocal.Regional && arrNomeLocal != null && arrNomeLocal.Length > 0)
+                else if (escalaAgrupamento == Util.EscalaLocal.Regiao && arrNomeLocal != null && arrNomeLocal.Length > 0)
                 {
                     qntNomeGeoCod = arrNomeLocal.Length;
                 }
@@ -182,7 +181,7 @@ namespace DAO
 
                     switch (escalaAgrupamento)
                     {
-                        case Util.EscalaLocal.Regional:
+                        case Util.EscalaLocal.Regiao:
                             whereFiltro += string.Format(" nome_regiao = @nomeRegiao{0} ", i);
                             // The name goes in as a numbered parameter, @nomeRegiao0, @nomeRegiao1
                             // and so on, so each term has its own name. A null entry is sent as an
@@ -194,13 +193,13 @@ namespace DAO
                             // digits.
                             whereFiltro += string.Format(" geocodigo_estado = {0} ", arrGeocodigoLocal[i]);
                             break;
-                        case Util.EscalaLocal.Mesorregião:
+                        case Util.EscalaLocal.Mesorregiao:
                             whereFiltro += string.Format(" geocodigo_mesorregiao = {0} ", arrGeocodigoLocal[i]);
                             break;
-                        case Util.EscalaLocal.Microrregião:
+                        case Util.EscalaLocal.Microrregiao:
                             whereFiltro += string.Format(" geocodigo_microrregiao = {0} ", arrGeocodigoLocal[i]);
                             break;
-                        case Util.EscalaLocal.Nacional:
+                        case Util.EscalaLocal.Municipio:
                             whereFiltro += string.Format(" geocodigo_municipio = {0} ", arrGeocodigoLocal[i]);
                             break;
                     }
@@ -237,13 +236,13 @@ namespace DAO
                         whereFiltro += string.Format(" cultura_agricola.id = '{0}'", arrIdCultura[i].ToString());
                     }
 
-                    // The enum is mapped to the text stored in cultura_agricola.tipo. Temporário
-                    // matches the feminine 'Temporária', while Permanente matches unchanged.
+                    // The enum is mapped to the text stored in cultura_agricola.tipo: Temporaria
+                    // to 'Temporária', and Permanente to 'Permanente'.
                     else if (arrTipoCultura != null && i < arrTipoCultura.Length)
                     {
                         switch (arrTipoCultura[i])
                         {
-                            case Util.TipoCultura.Temporário:
+                            case Util.TipoCultura.Temporaria:
                                 if (whereFiltro.Length > tamanhoSemCultura)
                                     whereFiltro += " or ";
                                 else

@@ -45,7 +45,7 @@ namespace DAO
                 // appended after the switch.
                 switch (escalaAgrupamento)
                 {
-                    case (Utilitarios.Util.EscalaLocal.regiao):
+                    case (Utilitarios.Util.EscalaLocal.Regiao):
                         select = "   tempoAtual.ano  ";
 
                         if (!sumarizarPorLocal)
@@ -70,7 +70,7 @@ namespace DAO
                         }
                     
                         break;
-                    case (Utilitarios.Util.EscalaLocal.estado):
+                    case (Utilitarios.Util.EscalaLocal.Estado):
                         select = "   tempoAtual.ano  ";
                         if (!sumarizarPorLocal)
                         {
@@ -94,7 +94,7 @@ namespace DAO
                         }
 
                         break;
-                    case (Utilitarios.Util.EscalaLocal.mesorregiao):
+                    case (Utilitarios.Util.EscalaLocal.Mesorregiao):
                         select = "   tempoAtual.ano  ";
                         if (!sumarizarPorLocal)
                         {
@@ -116,7 +116,7 @@ namespace DAO
                                 " local.nome_mesorregiao           ,local.nome_estado       ,local.geocodigo_mesorregiao,   ";
                         }
                         break;
-                    case (Utilitarios.Util.EscalaLocal.microrregiao):
+                    case (Utilitarios.Util.EscalaLocal.Microrregiao):
                         select = "   tempoAtual.ano  ";
                         if (!sumarizarPorLocal)
                         {
@@ -139,7 +139,7 @@ namespace DAO
                                 " local.nome_microrregiao           ,local.nome_estado       ,local.geocodigo_microrregiao,   ";
                         }
                         break;
-                    case (Utilitarios.Util.EscalaLocal.municipio):
+                    case (Utilitarios.Util.EscalaLocal.Municipio):
                         select = "   tempoAtual.ano  ";
 
                         if (!sumarizarPorLocal)
@@ -199,11 +199,11 @@ namespace DAO
                 // The count comes from the array the scale reads: arrNomeLocal at the region
                 // scale, arrGeocodigoLocal at the others.
                 int comprimentoArrayLocal = 0;
-                if (escalaAgrupamento != Utilitarios.Util.EscalaLocal.regiao && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
+                if (escalaAgrupamento != Utilitarios.Util.EscalaLocal.Regiao && arrGeocodigoLocal != null && arrGeocodigoLocal.Length > 0)
                 {
                     comprimentoArrayLocal = arrGeocodigoLocal.Length;
                 }
-                else if (escalaAgrupamento == Utilitarios.Util.EscalaLocal.regiao && arrNomeLocal != null && arrNomeLocal.Length > 0)
+                else if (escalaAgrupamento == Utilitarios.Util.EscalaLocal.Regiao && arrNomeLocal != null && arrNomeLocal.Length > 0)
                 {
                     comprimentoArrayLocal = arrNomeLocal.Length;
                 }
@@ -224,7 +224,7 @@ namespace DAO
 
                             switch (escalaAgrupamento)
                             {
-                                case (Utilitarios.Util.EscalaLocal.regiao):
+                                case (Utilitarios.Util.EscalaLocal.Regiao):
                                     where +=
                                         string.Format(" nome_regiao = @nomeRegiao{0} ",
                                         i);
@@ -232,22 +232,22 @@ namespace DAO
                                     // DBNull, so it matches only rows whose name is empty.
                                     sqlcommand.Parameters.Add("@nomeRegiao" + i, System.Data.SqlDbType.NVarChar).Value = (object)arrNomeLocal[i] ?? string.Empty;
                                     break;
-                                case (Utilitarios.Util.EscalaLocal.estado):
+                                case (Utilitarios.Util.EscalaLocal.Estado):
                                     where +=
                                         string.Format(" geocodigo_estado = {0} ",
                                         arrGeocodigoLocal[i]);
                                     break;
-                                case (Utilitarios.Util.EscalaLocal.mesorregiao):
+                                case (Utilitarios.Util.EscalaLocal.Mesorregiao):
                                     where +=
                                         string.Format(" geocodigo_mesorregiao = {0} ",
                                         arrGeocodigoLocal[i]);
                                     break;
-                                case (Utilitarios.Util.EscalaLocal.microrregiao):
+                                case (Utilitarios.Util.EscalaLocal.Microrregiao):
                                     where +=
                                         string.Format(" geocodigo_microrregiao = {0} ",
                                         arrGeocodigoLocal[i]);
                                     break;
-                                case (Utilitarios.Util.EscalaLocal.municipio):
+                                case (Utilitarios.Util.EscalaLocal.Municipio):
                                     where +=
                                         string.Format(" geocodigo_municipio = {0} ",
                                         arrGeocodigoLocal[i]);

@@ -33,13 +33,13 @@ namespace DAO.Tests
         {
             int[] estados = { 51, 15 };
             // discreta: each month that meets the filter (Cuiabá: 27.6 and 27.9 in September and October)
-            DataTable discreta = Estacoes(estados, null, Util.EscalaLocal.estado, 9, 12, 0, Util.Amostragem.discreta, "> 27.5");
+            DataTable discreta = Estacoes(estados, null, Util.EscalaLocal.Estado, 9, 12, 0, Util.Amostragem.Nenhum, "> 27.5");
             Assert.Equal(new object[] { "Cuiabá", "Cuiabá" }, Banco.Coluna(discreta, "Estação"));
             // media: June to August, Cuiabá 24.5 °C, Belém 26.4 °C
-            Assert.Equal(new object[] { "Belém" }, Nomes(Estacoes(estados, null, Util.EscalaLocal.estado, 6, 8, 0, Util.Amostragem.media, "> 25")));
+            Assert.Equal(new object[] { "Belém" }, Nomes(Estacoes(estados, null, Util.EscalaLocal.Estado, 6, 8, 0, Util.Amostragem.Media, "> 25")));
             // total: January to March, Cuiabá 610 mm, Belém 1220 mm
-            Assert.Equal(new object[] { "Belém" }, Nomes(Estacoes(estados, null, Util.EscalaLocal.estado, 1, 3, 1, Util.Amostragem.total, "> 1000")));
-            Assert.Equal(new object[] { "Cuiabá" }, Nomes(Estacoes(estados, null, Util.EscalaLocal.estado, 1, 3, 1, Util.Amostragem.total, "< 1000")));
+            Assert.Equal(new object[] { "Belém" }, Nomes(Estacoes(estados, null, Util.EscalaLocal.Estado, 1, 3, 1, Util.Amostragem.Soma, "> 1000")));
+            Assert.Equal(new object[] { "Cuiabá" }, Nomes(Estacoes(estados, null, Util.EscalaLocal.Estado, 1, 3, 1, Util.Amostragem.Soma, "< 1000")));
         }
 
         [Theory]
@@ -51,19 +51,19 @@ namespace DAO.Tests
         [InlineData(7, "> 200", "Belém")]       // exc: Cuiabá at most 81
         public void J9_cada_grandeza_do_clima_filtra_pela_sua_coluna(int posicao, string filtro, string mantida)
         {
-            DataTable estacoes = Estacoes(new[] { 51, 15 }, null, Util.EscalaLocal.estado, 1, 12, posicao, Util.Amostragem.discreta, filtro);
+            DataTable estacoes = Estacoes(new[] { 51, 15 }, null, Util.EscalaLocal.Estado, 1, 12, posicao, Util.Amostragem.Nenhum, filtro);
             Assert.Equal(new object[] { mantida }, Nomes(estacoes));
         }
 
         [Theory]
-        [InlineData(Util.EscalaLocal.municipio, 5103403, null, "Cuiabá")]
-        [InlineData(Util.EscalaLocal.microrregiao, 15007, null, "Belém")]
-        [InlineData(Util.EscalaLocal.mesorregiao, 5104, null, "Cuiabá")]
-        [InlineData(Util.EscalaLocal.status_nomeamento, 0, "Norte", "Belém")]
-        [InlineData(Util.EscalaLocal.status_nomeamento, 0, null, null)]
+        [InlineData(Util.EscalaLocal.Municipio, 5103403, null, "Cuiabá")]
+        [InlineData(Util.EscalaLocal.Microrregiao, 15007, null, "Belém")]
+        [InlineData(Util.EscalaLocal.Mesorregiao, 5104, null, "Cuiabá")]
+        [InlineData(Util.EscalaLocal.Regiao, 0, "Norte", "Belém")]
+        [InlineData(Util.EscalaLocal.Regiao, 0, null, null)]
         public void J9_estacoes_de_cada_escala_sem_filtro_de_clima(Util.EscalaLocal escala, int geocodigo, string nome, string estacao)
         {
-            DataTable estacoes = escala == Util.EscalaLocal.status_nomeamento
+            DataTable estacoes = escala == Util.EscalaLocal.Regiao
                 ? Estacoes(null, new[] { nome }, escala, 1, 12, -1, 0, null)
                 : Estacoes(new[] { geocodigo }, null, escala, 1, 12, -1, 0, null);
             Assert.Equal(estacao == null ? new object[0] : new object[] { estacao }, Banco.Coluna(estacoes, "Estação"));
@@ -72,10 +72,10 @@ namespace DAO.Tests
         [Fact]
         public void J9_sem_lugar_e_sem_filtro_de_clima_vem_todas_as_estacoes()
         {
-            Assert.Equal(new object[] { "Belém", "Cuiabá" }, Nomes(Estacoes(null, null, Util.EscalaLocal.estado, 1, 12, -1, 0, null)));
+            Assert.Equal(new object[] { "Belém", "Cuiabá" }, Nomes(Estacoes(null, null, Util.EscalaLocal.Estado, 1, 12, -1, 0, null)));
             // a geocode scale reads the geocodes alone: names without geocodes filter no place
-            Assert.Equal(new object[] { "Belém", "Cuiabá" }, Nomes(Estacoes(null, new[] { "Pará" }, Util.EscalaLocal.estado, 1, 12, -1, 0, null)));
-            Assert.Equal(new object[] { "Belém" }, Nomes(Estacoes(new[] { 51, 15 }, new[] { "Norte" }, Util.EscalaLocal.status_nomeamento, 1, 12, -1, 0, null)));
+            Assert.Equal(new object[] { "Belém", "Cuiabá" }, Nomes(Estacoes(null, new[] { "Pará" }, Util.EscalaLocal.Estado, 1, 12, -1, 0, null)));
+            Assert.Equal(new object[] { "Belém" }, Nomes(Estacoes(new[] { 51, 15 }, new[] { "Norte" }, Util.EscalaLocal.Regiao, 1, 12, -1, 0, null)));
         }
 
         [Fact]

@@ -45,7 +45,7 @@ namespace DAO.Tests
             ProducaoAgriculturaDAO dao = new ProducaoAgriculturaDAO(ref persistencia);
 
             // an id wins over the type at the same index
-            DataTable soja = dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Nacional, 2001, 2002,
+            DataTable soja = dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Municipio, 2001, 2002,
                 new Guid?[] { Soja }, new[] { Util.TipoCultura.Permanente }, false);
             Assert.Equal(new object[] { 2001, 2002 }, Banco.Coluna(soja, "Ano"));
             Assert.Equal(new object[] { "Soja", "Soja" }, Banco.Coluna(soja, "Cultura"));
@@ -56,9 +56,9 @@ namespace DAO.Tests
             Assert.Equal(new double[] { 10, 20 }, Banco.Numeros(soja, "Variação anual da área perdida\n(hectare)"));
 
             // a null id with no type at its index adds no crop condition
-            Assert.Equal(new object[] { "Soja" }, Banco.Coluna(dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Nacional, 2001, 2001,
+            Assert.Equal(new object[] { "Soja" }, Banco.Coluna(dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Municipio, 2001, 2001,
                 new Guid?[] { null, Soja }, null, false), "Cultura"));
-            Assert.Equal(new object[] { "Soja" }, Banco.Coluna(dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Nacional, 2001, 2001,
+            Assert.Equal(new object[] { "Soja" }, Banco.Coluna(dao.selectProducaoAgricultura(new[] { 5103403 }, null, Util.EscalaLocal.Municipio, 2001, 2001,
                 new Guid?[] { Soja, null }, new[] { Util.TipoCultura.Temporaria }, false), "Cultura"));
 
             // by type, at state scale
@@ -71,12 +71,12 @@ namespace DAO.Tests
             Assert.Equal(new double[] { 5, 20 }, Banco.Numeros(estado, "Variação anual da área perdida\n(hectare)"));
 
             // no place, totalled over the municipalities
-            DataTable total = dao.selectProducaoAgricultura(null, null, Util.EscalaLocal.Nacional, 2010, 2010,
+            DataTable total = dao.selectProducaoAgricultura(null, null, Util.EscalaLocal.Municipio, 2010, 2010,
                 new Guid?[] { Soja }, null, true);
             Assert.Equal(new double[] { 2800 }, Banco.Numeros(total, "Produção (tonelada)"));
             Assert.False(total.Columns.Contains("Município"));
 
-            DataTable norte = dao.selectProducaoAgricultura(null, new[] { "Norte" }, Util.EscalaLocal.Regional, 2001, 2001,
+            DataTable norte = dao.selectProducaoAgricultura(null, new[] { "Norte" }, Util.EscalaLocal.Regiao, 2001, 2001,
                 new Guid?[0], new Util.TipoCultura[0], false);
             Assert.Equal(new object[] { "Laranja", "Milho" }, Banco.Coluna(norte, "Cultura"));
         }
@@ -86,7 +86,7 @@ namespace DAO.Tests
         {
             ProducaoPecuariaDAO dao = new ProducaoPecuariaDAO(ref persistencia);
 
-            DataTable cuiaba = dao.selectProducaoPecuaria(new[] { 5103403 }, null, Util.EscalaLocal.municipio, 2001, 2002, false);
+            DataTable cuiaba = dao.selectProducaoPecuaria(new[] { 5103403 }, null, Util.EscalaLocal.Municipio, 2001, 2002, false);
             Assert.Equal(new object[] { 2001, 2002 }, Banco.Coluna(cuiaba, "Ano"));
             Assert.Equal(new double[] { 385000, 420000 }, Banco.Numeros(cuiaba, "Produção (cabeças)"));
             Assert.Equal(new double[] { 35000, 35000 }, Banco.Numeros(cuiaba, "Variação anual da produção\n(cabeças)"));
@@ -95,15 +95,15 @@ namespace DAO.Tests
             Assert.Equal(612500, Banco.Valor(cuiaba, 1, "Poupa Terra (3.3 U.A/hectare)\n(hectare)"), 6);
             Assert.Equal(1200, Banco.Valor(cuiaba, 0, "Intensificação da pastagem\n(hectare)"));
 
-            DataTable estado = dao.selectProducaoPecuaria(new[] { 51 }, null, Util.EscalaLocal.estado, 2001, 2001, false);
+            DataTable estado = dao.selectProducaoPecuaria(new[] { 51 }, null, Util.EscalaLocal.Estado, 2001, 2001, false);
             Assert.Equal(new double[] { 442000, 44500, 22250 }, new[] { "Produção (cabeças)", "Variação anual da produção\n(cabeças)",
                 "Variação anual da produção\nMédia por município (cabeças)" }.Select(c => Banco.Valor(estado, 0, c)));
 
-            DataTable total = dao.selectProducaoPecuaria(null, null, Util.EscalaLocal.regiao, 2001, 2001, true);
+            DataTable total = dao.selectProducaoPecuaria(null, null, Util.EscalaLocal.Regiao, 2001, 2001, true);
             Assert.Equal(new double[] { 452500 }, Banco.Numeros(total, "Produção (cabeças)"));
 
             Assert.Equal(new double[] { 10500, 21000 }, Banco.Numeros(
-                dao.selectProducaoPecuaria(null, new[] { "Norte" }, Util.EscalaLocal.regiao, 2001, 2002, false), "Produção (cabeças)"));
+                dao.selectProducaoPecuaria(null, new[] { "Norte" }, Util.EscalaLocal.Regiao, 2001, 2002, false), "Produção (cabeças)"));
         }
 
         [Fact]
@@ -111,19 +111,19 @@ namespace DAO.Tests
         {
             IndiceVulnerabilidadeSocialDAO dao = new IndiceVulnerabilidadeSocialDAO(ref persistencia);
 
-            DataTable cuiaba = dao.selectIndiceVulnerabilidadeSocial(new[] { 5103403 }, null, Util.EscalaLocal.MUNICIPIO, 2000, 2010, false);
+            DataTable cuiaba = dao.selectIndiceVulnerabilidadeSocial(new[] { 5103403 }, null, Util.EscalaLocal.Municipio, 2000, 2010, false);
             Assert.Equal(new[] { "Ano", "Município", "Estado", "Geocódigo\nMunicípio", "IVS - Geral", "IVS - Trabalho e renda",
                 "IVS - Capital Humano", "IVS - Infraestrutura urbana" }, Banco.Cabecalhos(cuiaba));
             Assert.Equal(new object[] { 2000, 2010 }, Banco.Coluna(cuiaba, "Ano"));
             Assert.Equal(new double[] { 0.30, 0.22 }, Banco.Numeros(cuiaba, "IVS - Geral"));
 
-            DataTable estado = dao.selectIndiceVulnerabilidadeSocial(new[] { 51 }, null, Util.EscalaLocal.ESTADO, 2000, 2010, false);
+            DataTable estado = dao.selectIndiceVulnerabilidadeSocial(new[] { 51 }, null, Util.EscalaLocal.Estado, 2000, 2010, false);
             Assert.Equal(new object[] { "Mato Grosso", "Mato Grosso" }, Banco.Coluna(estado, "Estado"));
             Assert.Equal(0.35, Banco.Valor(estado, 0, "IVS - Geral"), 9);
             Assert.Equal(0.26, Banco.Valor(estado, 1, "IVS - Geral"), 9);
 
-            Assert.Empty(dao.selectIndiceVulnerabilidadeSocial(new[] { 5103403, 1501402 }, null, Util.EscalaLocal.MUNICIPIO, 2001, 2002, false).Rows);
-            DataTable total = dao.selectIndiceVulnerabilidadeSocial(null, null, Util.EscalaLocal.MUNICIPIO, 2000, 2000, true);
+            Assert.Empty(dao.selectIndiceVulnerabilidadeSocial(new[] { 5103403, 1501402 }, null, Util.EscalaLocal.Municipio, 2001, 2002, false).Rows);
+            DataTable total = dao.selectIndiceVulnerabilidadeSocial(null, null, Util.EscalaLocal.Municipio, 2000, 2000, true);
             Assert.Equal(1, total.Rows.Count);
             Assert.Equal((0.30 + 0.40 + 0.45) / 3, Banco.Valor(total, 0, "IVS - Geral"), 9);
         }
@@ -134,7 +134,7 @@ namespace DAO.Tests
             Banco.Executar(persistencia, "update producao_pecuaria set producao = 0 where id = '30000003-0000-0000-0000-000000002001'");
             try
             {
-                DataTable grade = new ProducaoPecuariaDAO(ref persistencia).selectProducaoPecuaria(new[] { 1501402 }, null, Util.EscalaLocal.municipio, 2001, 2001, false);
+                DataTable grade = new ProducaoPecuariaDAO(ref persistencia).selectProducaoPecuaria(new[] { 1501402 }, null, Util.EscalaLocal.Municipio, 2001, 2001, false);
                 Assert.Equal(DBNull.Value, grade.Rows[0]["Poupa Terra (3.3 U.A/hectare)\n(hectare)"]);
                 Assert.Equal(0, Banco.Valor(grade, 0, "Taxa de lotação\n(U.A/hectare)"));
                 DataTable relatorio = new GraficosDAO(ref persistencia).selectPecuariaRelatorio(1501402, null, Util.EscalaLocal.Municipio);

@@ -84,11 +84,11 @@ namespace DAO.Tests
         }
 
         [Theory]
-        [InlineData(Util.EscalaLocal.municipio, 1501402, null, Util.TipoCultura.Todas, new[] { "Laranja", "Milho" })]
-        [InlineData(Util.EscalaLocal.microrregiao, 51017, null, Util.TipoCultura.Permanente, new[] { "Café", "Laranja" })]
-        [InlineData(Util.EscalaLocal.mesorregiao, 5104, null, Util.TipoCultura.Temporaria, new[] { "Milho", "Soja" })]
-        [InlineData(Util.EscalaLocal.estado, 15, null, Util.TipoCultura.Temporaria, new[] { "Milho" })]
-        [InlineData(Util.EscalaLocal.status_nomeamento, 0, "Centro-Oeste", Util.TipoCultura.Permanente, new[] { "Café", "Laranja" })]
+        [InlineData(Util.EscalaLocal.Municipio, 1501402, null, Util.TipoCultura.Todas, new[] { "Laranja", "Milho" })]
+        [InlineData(Util.EscalaLocal.Microrregiao, 51017, null, Util.TipoCultura.Permanente, new[] { "Café", "Laranja" })]
+        [InlineData(Util.EscalaLocal.Mesorregiao, 5104, null, Util.TipoCultura.Temporaria, new[] { "Milho", "Soja" })]
+        [InlineData(Util.EscalaLocal.Estado, 15, null, Util.TipoCultura.Temporaria, new[] { "Milho" })]
+        [InlineData(Util.EscalaLocal.Regiao, 0, "Centro-Oeste", Util.TipoCultura.Permanente, new[] { "Café", "Laranja" })]
         public void J7_culturas_plantadas_num_lugar(Util.EscalaLocal escala, int geocodigo, string regiao, Util.TipoCultura tipo, string[] culturas)
         {
             DataTable plantadas = new CulturaAgricolaDAO(ref persistencia).selectCulturaAgricola(
@@ -104,9 +104,9 @@ namespace DAO.Tests
             Guid soja = new Guid("40000000-0000-0000-0000-000000000001"), cafe = new Guid("40000000-0000-0000-0000-000000000003");
 
             Assert.Equal(new object[] { "Café", "Soja" }, Banco.Coluna(dao.selectCulturaAgricola(
-                new Guid?[] { soja, cafe }, new Util.TipoCultura[2], 5108402, null, Util.EscalaLocal.municipio), "nome"));
-            Assert.Empty(dao.selectCulturaAgricola(new Guid?[] { soja }, new Util.TipoCultura[1], 15, null, Util.EscalaLocal.estado).Rows);
-            Assert.Equal(4, dao.selectCulturaAgricola(new Guid?[0], new Util.TipoCultura[0], 5103403, null, Util.EscalaLocal.municipio).Rows.Count);
+                new Guid?[] { soja, cafe }, new Util.TipoCultura[2], 5108402, null, Util.EscalaLocal.Municipio), "nome"));
+            Assert.Empty(dao.selectCulturaAgricola(new Guid?[] { soja }, new Util.TipoCultura[1], 15, null, Util.EscalaLocal.Estado).Rows);
+            Assert.Equal(4, dao.selectCulturaAgricola(new Guid?[0], new Util.TipoCultura[0], 5103403, null, Util.EscalaLocal.Municipio).Rows.Count);
         }
 
         [Fact]
@@ -115,13 +115,13 @@ namespace DAO.Tests
             EstacaoDAO dao = new EstacaoDAO(ref persistencia);
             Guid cuiaba = new Guid("60000000-0000-0000-0000-000000000001");
 
-            DataTable estacoes = dao.selectEstacao(new Guid?[0], 5103403, null, Util.EscalaLocal.municipio);
+            DataTable estacoes = dao.selectEstacao(new Guid?[0], 5103403, null, Util.EscalaLocal.Municipio);
             Assert.Equal(new object[] { "Cuiabá" }, Banco.Coluna(estacoes, "nome"));
             Assert.Equal(new object[] { 151.0 }, Banco.Coluna(estacoes, "altitude"));
-            Assert.Equal(new object[] { "Belém" }, Banco.Coluna(dao.selectEstacao(new Guid?[0], 0, "Norte", Util.EscalaLocal.status_nomeamento), "nome"));
-            Assert.Equal(new object[] { "Cuiabá" }, Banco.Coluna(dao.selectEstacao(new Guid?[] { cuiaba }, 51, null, Util.EscalaLocal.estado), "nome"));
-            Assert.Empty(dao.selectEstacao(new Guid?[] { cuiaba }, 15, null, Util.EscalaLocal.estado).Rows);
-            Assert.Equal(new object[] { "Cuiabá" }, Banco.Coluna(dao.selectEstacao(new Guid?[] { null, cuiaba }, 51, null, Util.EscalaLocal.estado), "nome"));
+            Assert.Equal(new object[] { "Belém" }, Banco.Coluna(dao.selectEstacao(new Guid?[0], 0, "Norte", Util.EscalaLocal.Regiao), "nome"));
+            Assert.Equal(new object[] { "Cuiabá" }, Banco.Coluna(dao.selectEstacao(new Guid?[] { cuiaba }, 51, null, Util.EscalaLocal.Estado), "nome"));
+            Assert.Empty(dao.selectEstacao(new Guid?[] { cuiaba }, 15, null, Util.EscalaLocal.Estado).Rows);
+            Assert.Equal(new object[] { "Cuiabá" }, Banco.Coluna(dao.selectEstacao(new Guid?[] { null, cuiaba }, 51, null, Util.EscalaLocal.Estado), "nome"));
         }
     }
 }

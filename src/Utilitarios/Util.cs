@@ -1,8 +1,8 @@
 namespace Utilitarios
 {
     /// <summary>
-    /// Enumerações usadas pelos DAOs. Cada DAO escreve os nomes à sua maneira; os nomes de um
-    /// mesmo significado têm o mesmo valor, para que um valor chegue igual a todos os DAOs.
+    /// Enumerações usadas pelos DAOs. Os DAOs usam o primeiro nome de cada significado; os outros
+    /// nomes de um mesmo significado têm o mesmo valor, para que um valor chegue igual a todos.
     /// </summary>
     public class Util
     {
