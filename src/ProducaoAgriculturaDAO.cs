@@ -186,7 +186,7 @@ namespace DAO
                             // The name goes in as a numbered parameter, @nomeRegiao0, @nomeRegiao1
                             // and so on, so each term has its own name. A null entry is sent as an
                             // empty string.
-                            sqlcommand.Parameters.AddWithValue("@nomeRegiao" + i, (object)arrNomeLocal[i] ?? string.Empty);
+                            sqlcommand.Parameters.AddWithValue("@nomeRegiao" + i, arrNomeLocal[i] ?? string.Empty);
                             break;
                         case Util.EscalaLocal.Estado:
                             // Geocodes are ints, so they are written into the text as plain

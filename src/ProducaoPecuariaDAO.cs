@@ -230,7 +230,7 @@ namespace DAO
                                         i);
                                     // A null region name is sent as an empty string, not as
                                     // DBNull, so it matches only rows whose name is empty.
-                                    sqlcommand.Parameters.Add("@nomeRegiao" + i, System.Data.SqlDbType.NVarChar).Value = (object)arrNomeLocal[i] ?? string.Empty;
+                                    sqlcommand.Parameters.Add("@nomeRegiao" + i, System.Data.SqlDbType.NVarChar).Value = arrNomeLocal[i] ?? string.Empty;
                                     break;
                                 case (Utilitarios.Util.EscalaLocal.Estado):
                                     where +=
