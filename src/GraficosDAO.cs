@@ -1155,7 +1155,7 @@ namespace DAO
             try
             {
                 //inicializa o dado de retorno método
-                string nomeLocal_Ret = string.Empty;
+                string classeTipoSolo = string.Empty;
 
                 //inicialização
                 sqlcommand = new SqlCommand();
@@ -1235,12 +1235,12 @@ namespace DAO
                 //-------------- RETORNO---------------
 
                 //preenche o retorno do método com os dados
-                nomeLocal_Ret = sqlcommand.ExecuteScalar().ToString();
+                classeTipoSolo = sqlcommand.ExecuteScalar().ToString();
 
 
                 // ExecuteScalar returns null when no station matches, and ToString then throws.
                 // When several stations match, the first row's class is returned.
-                return nomeLocal_Ret;
+                return classeTipoSolo;
             }
             catch (Exception)
             {

@@ -38,7 +38,7 @@ namespace DAO
 
                 string campos = String.Empty
                     , tabelasJoin = String.Empty
-                    , condigoesWhere = " where tempoAtual.ano between @tempoInicio and @tempoFim "
+                    , condicoesWhere = " where tempoAtual.ano between @tempoInicio and @tempoFim "
                     , sumarizarPor = String.Empty
                     , ordenarPor = String.Empty;
                 this.sqlcommand.Connection = _persistencia.SqlConnection;
@@ -228,16 +228,16 @@ namespace DAO
                     // period, so that the OR can't escape the period.
                     if (indice > 0)
                     {
-                        condigoesWhere += " or ";
+                        condicoesWhere += " or ";
                     }
                     else
                     {
-                        condigoesWhere += " and (";
+                        condicoesWhere += " and (";
                     }
                     switch (escalaAgrupamento)
                     {
                         case Util.EscalaLocal.Regiao:
-                            condigoesWhere += String.Format(" local.nome_regiao = @nomeRegiao{0} ", indice);
+                            condicoesWhere += String.Format(" local.nome_regiao = @nomeRegiao{0} ", indice);
                             // Region names go in as parameters numbered by position, so each name
                             // gets its own placeholder. A null name is sent as an empty string
                             // rather than DBNull.
@@ -246,21 +246,21 @@ namespace DAO
                         case Util.EscalaLocal.Estado:
                             // Geocodes are ints, so they are written straight into the SQL as
                             // numbers.
-                            condigoesWhere += String.Format(" local.geocodigo_estado = {0} ", arrGeocodigoLocal[indice]);
+                            condicoesWhere += String.Format(" local.geocodigo_estado = {0} ", arrGeocodigoLocal[indice]);
                             break;
                         case Util.EscalaLocal.Mesorregiao:
-                            condigoesWhere += String.Format(" local.geocodigo_mesorregiao = {0} ", arrGeocodigoLocal[indice]);
+                            condicoesWhere += String.Format(" local.geocodigo_mesorregiao = {0} ", arrGeocodigoLocal[indice]);
                             break;
                         case Util.EscalaLocal.Microrregiao:
-                            condigoesWhere += String.Format(" local.geocodigo_microrregiao = {0} ", arrGeocodigoLocal[indice]);
+                            condicoesWhere += String.Format(" local.geocodigo_microrregiao = {0} ", arrGeocodigoLocal[indice]);
                             break;
                         case Util.EscalaLocal.Municipio:
-                            condigoesWhere += String.Format(" local.geocodigo_municipio = {0} ", arrGeocodigoLocal[indice]);
+                            condicoesWhere += String.Format(" local.geocodigo_municipio = {0} ", arrGeocodigoLocal[indice]);
                             break;
                     }
                     if (indice == tamanhoArray - 1)
                     {
-                        condigoesWhere += " )";
+                        condicoesWhere += " )";
                     }
                 }
                 
@@ -270,7 +270,7 @@ namespace DAO
                 this.sqlcommand.CommandText += String.Format(" select {0} from dado_local {1} {2} {3} {4}",
                     campos,
                     tabelasJoin,
-                    condigoesWhere,
+                    condicoesWhere,
                     sumarizarPor,
                     ordenarPor);
 
